@@ -1,0 +1,8 @@
+using Microsoft.Data.Sqlite;
+
+namespace IxteNo.Services;
+
+/// <summary>
+/// Paid defaults to 0 when only a value is given.
+/// </summary>
+public record DreLine(string Name, decimal Value, decimal Paid = 0);

@@ -1,0 +1,8 @@
+using Microsoft.Data.Sqlite;
+
+namespace IxteNo.Services;
+
+/// <summary>
+/// Returned items and the replacement sale travel together; RefundMethodId is optional.
+/// </summary>
+public record ExchangeReq(ReturnItemReq[] ReturnItems, string? Reason, SaleReq NewSale, long? RefundMethodId);
