@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using IxteNo.App;
 
 internal record MoveReq(int Dir);
 internal record RestoreReq(string Name, string Where);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using IxteNo.Fiscal;
 
 /// <summary>
 /// Reason is the only input; this record enforces no length or emptiness.

@@ -14,6 +14,9 @@ using IxteNo.Services;
 internal partial class Program {
 static void Main(string[] args) => MainAsync(args).GetAwaiter().GetResult();
 
+// Inicialização com o Windows: ligada na instalação/atualização (versão), desligada na desinstalação (null).
+static void SetStartup(string? version) { if (version is null) Startup.Disable(); else Startup.Enable(); }
+
 // Rotas que o operador sempre pode usar (independe do perfil dele).
 internal static bool OpenApi(string p) => !p.StartsWith("/api/") ||
     p is "/api/status" or "/api/logout" or "/api/login" or "/api/setup" or "/api/recover" or "/api/restart"
@@ -89,5 +92,9 @@ internal static bool CmdOp(HttpContext h) => Users.Level(h.User, "estoque") >= 2
 /// <summary>
 /// A missing key or a JSON null yields "". A non-string value makes GetString throw.
 /// </summary>
-static string Str(string k, ref JsonArgs args) => args.Root.TryGetProperty(k, out var x) ? x.GetString() ?? "" : "";
+/// <summary>
+/// Relatórios restritos: quem não é administrador nem tem acesso ao Financeiro não vê custo,
+/// margem nem valor do estoque.
+/// </summary>
+internal static bool SellerScope(HttpContext h) => !h.User.IsInRole(Roles.Admin) && Users.Level(h.User, "financeiro") < 1;
 } // fim da classe Program

@@ -3,50 +3,16 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using IxteNo.Services;
-using IxteNo.Web;
 
-var cfg = Endpoints.Readiness();
-var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
-builder.Logging.ClearProviders();
+internal partial class Program {
+static void ConfigureServices(WebApplicationBuilder builder)
+{
 // Só avisos/erros vão pro arquivo do diagnóstico (Information detalharia cada requisição).
-builder.Logging.AddProvider(new AppLogger(cfg.DataDir, Microsoft.Extensions.Logging.LogLevel.Warning));
+builder.Logging.AddProvider(new AppLogger(AppPaths.Logs, Microsoft.Extensions.Logging.LogLevel.Warning));
 
 // Resposta das APIs é SEMPRE JSON em UTF-8 sem escapes \uXXXX (reduz o envelope de texto).
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
 
-// Porta 8181 na primeira execução (ou liberada na hora, se já estiver em uso);
-// se já estiver em uso, o sistema entra em "modo VPN".
-Endpoints.StartUrl(cfg);
-
-builder.Services.AddSingleton(cfg);
-builder.Services.AddSingleton<Database>();
-builder.Services.AddSingleton<Users>();
-builder.Services.AddSingleton<Settings>();
-builder.Services.AddSingleton<People>();
-builder.Services.AddSingleton<Products>();
-builder.Services.AddSingleton<Stock>();
-builder.Services.AddSingleton<Tef>();
-builder.Services.AddSingleton<Sales>();
-builder.Services.AddSingleton<Backup>();
-builder.Services.AddSingleton<PushService>();
-builder.Services.AddSingleton<Printer>();
-builder.Services.AddSingleton<LicenseService>();
-builder.Services.AddSingleton<UpdateService>();
-builder.Services.AddSingleton<BackupService>();
-builder.Services.AddSingleton<Purchases>();
-builder.Services.AddSingleton<Reports>();
-builder.Services.AddSingleton<Fiscal>();
-builder.Services.AddSingleton<Ethica>();
-builder.Services.AddSingleton<FiscalSync>();
-builder.Services.AddSingleton<Drafts>();
-builder.Services.AddSingleton<Fiado>();
-builder.Services.AddSingleton<Score>();
-builder.Services.AddSingleton<Delivery>();
-builder.Services.AddSingleton<RpcDelivery>();
-builder.Services.AddSingleton<Inventory>();
-builder.Services.AddSingleton<SupportService>();
-
-var cookiePolicy = new CookiePolicyOptions { MinimumSameSitePolicy = SameSiteMode.Strict, Secure = CookieSecurePolicy.SameAsRequest };
 builder.Services
     .AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(o =>
@@ -74,11 +40,11 @@ builder.Services.AddAuthorization(o =>
     o.AddPolicy(Roles.Admin, p => p.RequireRole(Roles.Admin));
     o.AddPolicy("write", p => p.RequireAssertion(c => c.User.IsInRole(Roles.Admin) || c.User.IsInRole("operador") || c.User.IsInRole("perfil")));
 });
+}
 
-var app = builder.Build();
-
-if (cfg.VpnMode) WriteVpnInstructions(cfg);
-
+static void ConfigureApp(WebApplication app)
+{
+var cookiePolicy = new CookiePolicyOptions { MinimumSameSitePolicy = SameSiteMode.Strict, Secure = CookieSecurePolicy.SameAsRequest };
 var files = app.Environment.WebRootFileProvider;
 app.UseStaticFiles(new StaticFileOptions
 {
@@ -96,7 +62,7 @@ app.UseCookiePolicy(cookiePolicy); // SameSite vale para o cookie de sessão e, 
 app.Use(async (ctx, next) =>
 {
     var p = ctx.Request.Path.Value ?? "";
-    if (p.StartsWith("/api/") && !NoLicense(p))
+    if (p.StartsWith("/api/") && !OpenApi(p))
     {
         var L = ctx.RequestServices.GetRequiredService<LicenseService>().Check();
         if (L.Blocked)
@@ -114,13 +80,13 @@ app.Use(async (ctx, next) =>
     var p = ctx.Request.Path.Value ?? "";
     if (p.StartsWith("/api/") && ctx.User.Identity?.IsAuthenticated == true && !ctx.User.IsInRole(Roles.Admin))
     {
-        var area = RestrictedArea(p);
+        var area = ApiSector(p);
         if (area is not null)
         {
             bool read = HttpMethods.IsGet(ctx.Request.Method) || HttpMethods.IsHead(ctx.Request.Method);
             bool lvl = Users.Level(ctx.User, area) >= (read ? 1 : 2); // consulta ou alteração
             // Leitura também aceita o acesso a uma das áreas de apoio. Alterar exige o acesso da própria área.
-            bool shallow = read && ReadApoio(p).Any(a => Users.Level(ctx.User, a) >= 1);
+            bool shallow = read && ApiAlt(p).Any(a => Users.Level(ctx.User, a) >= 1);
             if (!lvl && !shallow)
             {
                 ctx.Response.StatusCode = 403;
@@ -133,7 +99,6 @@ app.Use(async (ctx, next) =>
 });
 app.UseDefaultFiles();
 app.MapFallbackToFile("login.html", new StaticFileOptions { FileProvider = files });
-FileHelper.TextCache = new();
 
 // Versão instalada do aplicativo.
 app.MapGet("/api/app/version", (UpdateService upd) => { Diagnostics.PageSeenAt = DateTime.UtcNow; return new { version = upd.CurrentVersion }; });
@@ -141,18 +106,18 @@ app.MapGet("/api/status", (HttpContext http, Users users, LicenseService lic, Up
 {
     bool li = http.User.Identity?.IsAuthenticated == true;
     var me = li ? users.Get(long.Parse(http.User.FindFirstValue(ClaimTypes.NameIdentifier)!)) : null;
-    return new { logged = li, needsSetup = !users.Any(), version = upd.CurrentVersion, machine = LicenseService.MachineId(), license = lic.Check(), user = me is null ? null : Me(me, users) };
+    return new { logged = li, needsSetup = !users.Any(), version = upd.CurrentVersion, machine = LicenseService.MachineId(), license = lic.Check(), user = me is null ? null : UserObj(me, users) };
 });
 
 app.MapPost("/api/setup", (SetupReq r, Users users, Database d) =>
 {
     if (users.Any()) return Results.BadRequest(new { error = "O administrador já foi criado." });
-    if (Norm(r.Username) is { } e1) return Results.BadRequest(new { error = e1 });
-    if (Strong(r.Password) is { } e2) return Results.BadRequest(new { error = e2 });
+    if (UserCheck(r.Username) is { } e1) return Results.BadRequest(new { error = e1 });
+    if (PassCheck(r.Password) is { } e2) return Results.BadRequest(new { error = e2 });
     if (string.IsNullOrWhiteSpace(r.Name)) return Results.BadRequest(new { error = "Informe o nome." });
     users.Create(r.Username, r.Name, Roles.Admin, r.Password, false);
     string code = Passwords.NewRecoveryCode(); // mostrado uma única vez
-    StoreRecoveryCode(d, code);
+    SetRecoveryCode(d, code);
     d.Log("usuário", $"Administrador \"{r.Username}\" criado.");
     return Results.Ok(new { recoveryCode = code });
 });
@@ -174,7 +139,7 @@ app.MapPost("/api/login", async (LoginReq r, HttpContext http, Users users, Data
     users.Touch(u.Id);
     await http.SignInAsync(users.Principal(u));
     _ = Task.Run(backups.AutoIfDue); // backup automático 1×/dia ao abrir (nunca derruba o login)
-    return Results.Ok(Me(u, users));
+    return Results.Ok(UserObj(u, users));
 });
 
 app.MapPost("/api/logout", async (HttpContext http) => { await http.SignOutAsync(); return Results.Ok(); });
@@ -185,7 +150,7 @@ app.MapPost("/api/recover", (RecoverReq r, Users users, Database d) =>
     string user = r.Username?.Trim() ?? "";
     if (Users.LockedFor("rec:" + user) is { } wait)
         return Results.Json(new { error = $"Muitas tentativas. Tente de novo em {Math.Ceiling(wait.TotalMinutes)} minuto(s)." }, statusCode: 429);
-    var bad = Strong(r.Password);
+    var bad = PassCheck(r.Password);
     if (bad is not null) return Results.BadRequest(new { error = bad });
     var user2 = users.ByName(user);
     if (user2 is null || user2.Role != Roles.Admin || !user2.Active || Passwords.Check(Passwords.NormalizeCode(r.Code ?? ""), d.Get("recovery_hash")) is false)
@@ -193,7 +158,7 @@ app.MapPost("/api/recover", (RecoverReq r, Users users, Database d) =>
     Users.Succeeded("rec:" + user);
     users.SetPassword(user2.Id, r.Password!, false);
     string code = Passwords.NewRecoveryCode();
-    StoreRecoveryCode(d, code);
+    SetRecoveryCode(d, code);
     d.Log("usuário", $"Senha de \"{user2.Username}\" redefinida pelo código de recuperação.");
     return Results.Ok(new { recoveryCode = code });
 });
@@ -202,48 +167,48 @@ app.MapPost("/api/recover", (RecoverReq r, Users users, Database d) =>
 app.MapGet("/api/support/poll", async (SupportService sp, long? msg, long? sig) =>
 {
     var res = await sp.PollAsync(msg ?? 0, sig ?? 0);
-    return SupportRelay(res);
+    return Wrap(res);
 });
 app.MapPost("/api/support/open", async (SupportOpenReq r, SupportService sp) =>
 {
     if (string.IsNullOrWhiteSpace(r.Subject) || r.Subject.Trim().Length < 3)
         return Results.Json(new { error = "Descreva em poucas palavras o que você precisa." }, statusCode: 400);
-    return SupportRelay(await sp.OpenAsync(r.Subject));
+    return Wrap(await sp.OpenAsync(r.Subject));
 });
 app.MapPost("/api/support/message", async (SupportMsgReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("message", new { body = r.Body });
-    return SupportRelay(res);
+    return Wrap(res);
 });
 app.MapPost("/api/support/signal", async (SupportSignalReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("signal", new { type = r.Type, payload = r.Payload });
-    return SupportRelay(res);
+    return Wrap(res);
 });
 app.MapPost("/api/support/share", async (SupportShareReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("share", new { action = r.Action });
-    return SupportRelay(res);
+    return Wrap(res);
 });
 app.MapPost("/api/support/close", async (SupportService sp) =>
 {
     var res = await sp.ForwardAsync("close", new { });
-    return SupportRelay(res);
+    return Wrap(res);
 });
 app.MapPost("/api/support/forget", (SupportService sp) => { sp.Forget(); return Results.Ok(); });
 
 app.MapPost("/api/me/profile", (HttpContext h, ProfileReq r, Users users) =>
 {
     if (string.IsNullOrWhiteSpace(r.Name)) return Results.BadRequest(new { error = "Informe o nome." });
-    users.SetName(Uid(h), r.Name);
+    users.SetName(UserId(h), r.Name);
     return Results.Ok();
 }).RequireAuthorization();
 
 app.MapPost("/api/me/password", (HttpContext h, PasswordReq r, Users users, Database d) =>
 {
-    long id = Uid(h);
+    long id = UserId(h);
     if (!Passwords.Check(r.Current ?? "", users.HashOf(id))) return Results.BadRequest(new { error = "A senha atual está incorreta." });
-    if (Strong(r.Password) is { } bad) return Results.BadRequest(new { error = bad });
+    if (PassCheck(r.Password) is { } bad) return Results.BadRequest(new { error = bad });
     users.SetPassword(id, r.Password!, false);
     d.Log("usuário", "Senha alterada pelo próprio usuário.");
     return Results.Ok();
@@ -251,10 +216,10 @@ app.MapPost("/api/me/password", (HttpContext h, PasswordReq r, Users users, Data
 
 app.MapPost("/api/me/force-password", (HttpContext h, PasswordReq r, Users users) =>
 {
-    long id = Uid(h);
+    long id = UserId(h);
     var u = users.Get(id);
     if (u is null || !u.MustChange) return Results.BadRequest(new { error = "Não há troca de senha pendente." });
-    if (Strong(r.Password) is { } bad) return Results.BadRequest(new { error = bad });
+    if (PassCheck(r.Password) is { } bad) return Results.BadRequest(new { error = bad });
     users.SetPassword(id, r.Password!, false);
     return Results.Ok();
 }).RequireAuthorization();
@@ -374,7 +339,7 @@ app.MapDelete("/api/fiado/receipts/{id:long}", (long id, Fiado fd, Database d) =
 
 // ---------------- Comissões
 
-app.MapGet("/api/commissions", (Reports rp, string? from, string? to) => (object)rp.Commissions(from, to)).RequireAuthorization();
+app.MapGet("/api/reports/commissions", (Reports rp, string? from, string? to) => (object)rp.Commissions(from, to)).RequireAuthorization();
 app.MapGet("/api/commissions/sellers", (Database d) => d.Query("SELECT username,name FROM users WHERE active=1 ORDER BY name", r => new { username = r.GetString(0), name = r.GetString(1) })).RequireAuthorization();
 
 // ---------------- Inventário
@@ -400,13 +365,5 @@ app.MapPost("/api/inventory", (InventoryReq r, Inventory iv, Database d, HttpCon
 // ---------------- Fiscal
 
 app.MapGet("/api/fiscal/summary", (Fiscal fi) => (object?)fi.Summary() ?? new { configured = false }).RequireAuthorization(); // resumo do mês, só quando configurada
-
-app.Run();
-
-// ---------------- modo VPN: instruções de serviço fixo ----------------
-
-static void WriteVpnInstructions(Endpoints cfg)
-{
-    string task = Path.Combine(cfg.DataDir, "IxteNo_Tarefa_Agendada.ps1");
-    services_mode.WriteVpnTask(task, cfg.Port);
+}
 }

@@ -18,7 +18,7 @@ using Velopack.Sources;
 using IxteNo.Services;
 
 internal partial class Program {
-    private static void Main(string[] args) {
+    private static void MapRoutes(IEndpointRouteBuilder app) {
         // ---------- Estoque: contagens físicas ----------
 
         app.MapPost("/api/inventory/{id:long}/count", (long id, InvCountReq r, Inventory iv) => {

@@ -16,15 +16,15 @@ partial class Program
 
         // ---- Usuários (somente administrador) ----
         admin.MapGet("/users", (Users users) =>
-            users.List().Select(x => UserView(x, users)));
+            users.List().Select(x => UserObj(x, users)));
 
         admin.MapPost("/users", (UserReq r, Users users, Database d) =>
         {
-            var err = ValidUsername(r.Username);
+            var err = UserCheck(r.Username);
             if (err is not null) return Results.BadRequest(new { error = err });
             if (string.IsNullOrWhiteSpace(r.Name)) return Results.BadRequest(new { error = "Informe o nome." });
             if (!users.ValidRole(r.Role)) return Results.BadRequest(new { error = "Perfil inválido." });
-            var pwErr = PasswordError(r.Password);
+            var pwErr = PassCheck(r.Password);
             if (pwErr is not null) return Results.BadRequest(new { error = pwErr });
             // Duplicate usernames are checked here, after field validation. So the first invalid
             // field is reported before a name clash.
@@ -33,7 +33,7 @@ partial class Program
             // New users must change the initial password at first login. Password resets below set
             // the same flag.
             users.Create(r.Username, r.Name, r.Role, r.Password, mustChange: true);
-            d.Log("usuário", $"Usuário \"{r.Username}\" criado ({RoleName(users, r.Role)}).");
+            d.Log("usuário", $"Usuário \"{r.Username}\" criado ({RoleLbl(users, r.Role)}).");
             return Results.Ok();
         });
 
@@ -49,10 +49,10 @@ partial class Program
             // passes; with 1, it is refused. Editing a non-admin user never hits this check.
             if (u.Role == "admin" && u.Active && !willBeAdmin && users.ActiveAdmins() <= 1)
                 return Results.BadRequest(new { error = "Precisa existir pelo menos um administrador ativo." });
-            if (id == CurrentUserId(h) && !r.Active)
+            if (id == UserId(h) && !r.Active)
                 return Results.BadRequest(new { error = "Você não pode desativar o próprio usuário." });
             users.Update(id, r.Name, r.Role, r.Active);
-            d.Log("usuário", $"Usuário \"{u.Username}\" alterado ({RoleName(users, r.Role)}, {(r.Active ? "ativo" : "inativo")}).");
+            d.Log("usuário", $"Usuário \"{u.Username}\" alterado ({RoleLbl(users, r.Role)}, {(r.Active ? "ativo" : "inativo")}).");
             return Results.Ok();
         });
 
@@ -60,7 +60,7 @@ partial class Program
         {
             var u = users.Get(id);
             if (u is null) return Results.NotFound();
-            var pwErr = PasswordError(r.Password);
+            var pwErr = PassCheck(r.Password);
             if (pwErr is not null) return Results.BadRequest(new { error = pwErr });
             users.SetPassword(id, r.Password, mustChange: true);
             d.Log("usuário", $"Senha provisória definida para \"{u.Username}\".");
@@ -72,7 +72,7 @@ partial class Program
         {
             // Asks for the current password again before issuing a new code. The code is returned
             // only in this response.
-            if (!Passwords.Check(r.Current ?? "", users.HashOf(CurrentUserId(h))))
+            if (!Passwords.Check(r.Current ?? "", users.HashOf(UserId(h))))
                 return Results.BadRequest(new { error = "A senha atual está incorreta." });
             var code = Passwords.NewRecoveryCode();
             SetRecoveryCode(d, code);
@@ -351,7 +351,11 @@ partial class Program
             if (!IPAddress.IsLoopback(h.Connection.RemoteIpAddress))
                 return Results.BadRequest(new { error = "Disponível apenas no computador onde o sistema está instalado. Digite o caminho." });
             if (!OperatingSystem.IsWindows()) return Results.BadRequest(new { error = "Indisponível neste sistema." });
+#if WINDOWS
             return Results.Ok(new { path = UiHost.PickFolder(b.Destination) });
+#else
+            return Results.BadRequest(new { error = "Indisponível neste sistema." });
+#endif
         });
 
         // Abre a pasta de backup no Explorador de Arquivos do servidor.

@@ -19,3 +19,15 @@ internal record FinishReq(bool ZeroUncounted);
 internal record RateReq(string Key, decimal? Pct);
 internal record SugItem(long ProductId, decimal Qty, decimal UnitCost);
 internal record SugOrderReq(long SupplierId, SugItem[] Items);
+internal record SupportOpenReq(string Subject);
+internal record SupportMsgReq(string Body);
+internal record SupportSignalReq(string Type, System.Text.Json.JsonElement? Payload);
+internal record SupportShareReq(string Action);
+internal record ProfileReq(string Name);
+/// <summary>
+/// Current is the password being replaced (own account and recovery code); Password is the new one.
+/// </summary>
+internal record PasswordReq(string? Current, string Password);
+internal record UserReq(string Username, string Name, string Role, string Password, bool Active = true);
+internal record SettingsReq(int Port, bool Lan, string? UpdateUrl);
+internal record LicenseReq(string? Json);

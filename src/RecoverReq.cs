@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
-using IxteNo.Auth;
 
 /// <summary>
 /// Username, code and new password arrive in one request; this record validates none of them.

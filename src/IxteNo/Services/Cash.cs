@@ -109,7 +109,7 @@ public class Cash
         r.IsDBNull(8) ? null : r.GetString(8), r.IsDBNull(9) ? null : r.GetString(9), r.GetString(10));
 
     /// <summary>Aberturas (recentes primeiro), sem as desfeitas.</summary>
-    public List<OpeningRow> Openings(long? accountId, string day, int limit = 60) => db.Query(
+    public List<OpeningRow> Openings(long? accountId = null, string? day = null, int limit = 60) => db.Query(
         OpSel + $" WHERE o.undone_at IS NULL {(accountId > 0 ? "AND o.account_id=$a" : "")} {(day != null ? "AND o.day=$d" : "")} ORDER BY o.day DESC, o.id DESC LIMIT $l",
         OpMap, [("$l", (object)limit), .. (accountId > 0 ? new[] { ("$a", (object)accountId) } : Array.Empty<(string, object)>()), .. (day != null ? new[] { ("$d", (object)day) } : Array.Empty<(string, object)>())]);
 

@@ -11,6 +11,9 @@ public record DraftRow(long Id, string Kind, long? CustomerId, string Customer, 
 /// <summary>Vendas em espera e orçamentos — rascunhos fora do caixa.</summary>
 public class Drafts
 {
+    /// <summary>Valores de sale_drafts.kind.</summary>
+    public const string Orcamento = "orcamento", Espera = "espera";
+
     private Database db;
 
     public Drafts(Database db) => this.db = db;

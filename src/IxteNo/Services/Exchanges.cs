@@ -1,4 +1,3 @@
-using Rpc.Web.Models;
 
 namespace IxteNo.Services;
 
@@ -31,7 +30,7 @@ public class Exchanges(Database db, Returns returns, Sales sales,
         var ret = new ReturnReq(r.ReturnItems, r.Reason, "troca", null);
         // Preview mode validates the return and yields its value without writing, so every check
         // below can still reject the exchange with nothing saved.
-        var err = _returns.CreateEx(saleId, ret, user, preview: true, allowExchange: true,
+        var err = _returns.CreateEx(saleId, ret, user, dry: true, internalExchange: true,
                                     out _, out var returnedTotal);
         if (err is not null) return err;
 
@@ -88,7 +87,7 @@ public class Exchanges(Database db, Returns returns, Sales sales,
         }
 
         // 4) Grava a devolução e a venda nova.
-        var err2 = _returns.CreateEx(saleId, ret, user, preview: false, allowExchange: true,
+        var err2 = _returns.CreateEx(saleId, ret, user, dry: false, internalExchange: true,
                                      out returnId, out _);
         if (err2 is not null) return err2;
         newSaleId = _sales.Create(resolved!, total, applied, user);

@@ -141,8 +141,8 @@ public class Finance {
     }
 
     // Gera N parcelas mensais a partir da data do 1º vencimento. Devolve os ids criados.
-    public List<long> Create(string kind, long? personId, string description, decimal amount, string firstDue, int installments, string? note,
-        string? refType, long? refId, string? user, long? categoryId = null) {
+    public List<long> Create(string kind, long? personId, string description, decimal amount, string firstDue, int installments, string? note = null,
+        string? refType = null, long? refId = null, string? user = null, long? categoryId = null) {
         installments = Math.Clamp(installments, 1, 60);
         // Amounts are floored to the cent and the leftover goes to the first instalment, so the
         // instalments always add back to the total. Example: 100.00 in 3 gives 33.33 each, and the
@@ -157,8 +157,8 @@ public class Finance {
     }
 
     // Grava parcelas com valor e vencimento escolhidos (geradas com "Editar valores e vencimentos").
-    public List<long> CreateSchedule(string kind, long? personId, string description, (decimal Amount, string Due)[] parcels, string? note,
-        string? refType, long? refId, string? user, long? categoryId = null)
+    public List<long> CreateSchedule(string kind, long? personId, string description, (decimal Amount, string Due)[] parcels, string? note = null,
+        string? refType = null, long? refId = null, string? user = null, long? categoryId = null)
         => Insert(kind, personId, description, parcels.Take(60).Select(p => (p.Amount, DateTime.Parse(p.Due).ToString("yyyy-MM-dd"))).ToArray(),
             note, refType, refId, user, categoryId);
 

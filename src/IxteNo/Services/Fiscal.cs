@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using IxteNo.Domain;
 using IxteNo.Services;
 
 namespace IxteNo.Services;
@@ -157,6 +156,15 @@ public class Fiscal
         };
     }
 
+    /// <summary>Resumo das NFC-e do mês corrente; null enquanto os dados da empresa estão incompletos.</summary>
+    public object? Summary()
+    {
+        if (CompanyMissing().Length > 0) return null;
+        var month = DateTime.Now.ToString("yyyy-MM");
+        return ass.Query("SELECT COUNT(CASE WHEN status='autorizada' THEN 1 END),COALESCE(SUM(CASE WHEN status='autorizada' THEN total END),0),COUNT(CASE WHEN status='cancelada' THEN 1 END) FROM fiscal_docs WHERE kind='nfce' AND strftime('%Y-%m',issued_at)=$m",
+            r => new { configured = true, month, authorized = r.GetInt32(0), total = Convert.ToDecimal(r.GetDouble(1)), cancelled = r.GetInt32(2) }, ("$m", month)).First();
+    }
+
     /// <summary>Aplica os padrões fiscais da empresa em TODOS os produtos ativos
     /// que estão sem aquele dado (não sobrescreve o que já foi preenchido).
     /// Devolve quantos campos foram preenchidos.</summary>
@@ -168,16 +176,16 @@ public class Fiscal
         // filled in are never overwritten. Running it twice fills nothing the second time.
         if (cfg.DefCfop is { Length: > 0 })
             n += ass.Execute("UPDATE products SET cfop=$v WHERE active=1 AND (cfop IS NULL OR cfop='')",
-                new("$v", cfg.DefCfop));
+                ("$v", cfg.DefCfop));
         if (cfg.DefCst is { Length: > 0 })
             n += ass.Execute("UPDATE products SET cst=$v WHERE active=1 AND (cst IS NULL OR cst='')",
-                new("$v", cfg.DefCst));
+                ("$v", cfg.DefCst));
         if (cfg.DefOrigin is { Length: > 0 })
             n += ass.Execute("UPDATE products SET origin=$v WHERE active=1 AND (origin IS NULL OR origin='')",
-                new("$v", cfg.DefOrigin));
+                ("$v", cfg.DefOrigin));
         if (cfg.DefTaxUnit is { Length: > 0 })
             n += ass.Execute("UPDATE products SET tax_unit=$v WHERE active=1 AND (tax_unit IS NULL OR tax_unit='')",
-                new("$v", cfg.DefTaxUnit));
+                ("$v", cfg.DefTaxUnit));
         // n adds up the affected rows across all four columns. A product that had three fields
         // filled adds 3.
         ass.Log("sistema", $"Padrões fiscais aplicados aos produtos sem dado ({n} campos preenchidos).");

@@ -1,4 +1,3 @@
-using IxteNo.Models;
 
 namespace IxteNo.Services;
 

@@ -51,4 +51,9 @@ namespace IxteNo.Services
         bool Ok,
         NfceDoc? Doc,
         string? Error);
+
+    /// <summary>NFC-e (modelo 65): configuração, emissão, consulta e cancelamento.</summary>
+    public class Nfce(Database db, Fiscal fiscal)
+    {
+    }
 }

@@ -84,6 +84,33 @@ public class People(Database db)
     public void Update(long id, PersonReq r) =>
         db.Execute("UPDATE people SET kind=$kind,name=$name,trade_name=$trade,document=$doc,roles=$roles,phone=$phone,whatsapp=$wa,email=$email,zip=$zip,street=$street,number=$num,complement=$comp,district=$dist,city=$city,state=$uf,notes=$notes,active=$active,state_reg=$ie,updated_at=datetime('now','localtime') WHERE id=$id", [.. Params(r), ("$id", id)]);
 
+    /// <summary>Valida e normaliza o cadastro. null = ok; senão a mensagem.</summary>
+    public string? Validate(PersonReq r, long? id, out PersonReq clean)
+    {
+        var roles = (r.Roles ?? []).Select(x => (x ?? "").Trim().ToLowerInvariant()).ToArray();
+        var doc = Docs.Digits(r.Document);
+        clean = r with
+        {
+            Kind = (r.Kind ?? "").Trim().ToUpperInvariant(), Name = Clean(r.Name)!, TradeName = Clean(r.TradeName)!,
+            Document = doc.Length > 0 ? doc : null!, Roles = roles,
+            Phone = Clean(Docs.Digits(r.Phone))!, Whatsapp = Clean(Docs.Digits(r.Whatsapp))!, Email = Clean(r.Email)!,
+            Zip = Clean(Docs.Digits(r.Zip))!, Street = Clean(r.Street)!, Number = Clean(r.Number)!, Complement = Clean(r.Complement)!,
+            District = Clean(r.District)!, City = Clean(r.City)!, State = Clean(r.State)?.ToUpperInvariant()!, Notes = Clean(r.Notes)!,
+            StateReg = Clean(r.StateReg)?.ToUpperInvariant(),
+        };
+        if (clean.Name is null) return "Informe o nome.";
+        if (clean.Kind is not ("F" or "J")) return "Tipo de pessoa inválido (F ou J).";
+        if (roles.Length == 0) return "Marque ao menos um papel: cliente, fornecedor ou outro.";
+        if (roles.Any(x => !Roles.Contains(x)) || roles.Distinct().Count() != roles.Length) return "Papel inválido.";
+        if (doc.Length > 0)
+        {
+            if (clean.Kind == "F" && !Docs.ValidCpf(doc)) return "CPF inválido.";
+            if (clean.Kind == "J" && !Docs.ValidCnpj(doc)) return "CNPJ inválido.";
+            if (ByDocument(doc) is { } other && other.Id != id) return $"Este documento já está no cadastro de \"{other.Name}\".";
+        }
+        return null;
+    }
+
     public void SetActive(long id, bool active) =>
         db.Execute("UPDATE people SET active=$a, updated_at=datetime('now','localtime') WHERE id=$i", ("$a", active ? 1 : 0), ("$i", id));
 }

@@ -416,6 +416,7 @@ public class ProductImport
         CostPrice: g.Cost, SalePrice: g.Price,
         HasVariants: variant,
         Ncm: g.Ncm.Length > 0 ? g.Ncm : null,
+        Code: null, MinStock: null, Notes: null, Cest: null, Origin: null, Cfop: null, Cst: null, TaxUnit: null,
         Variants: variant ? kept.Select(l => new VariantReq(null, l.Color, l.Size, l.Bar.Length > 0 ? l.Bar : null, l.Price > 0 && l.Price != g.Price ? l.Price : null, true)).ToArray() : null);
 
       var err = products.Validate(req, null, out var clean);

@@ -50,7 +50,7 @@ public class Products
 
     /// <summary>Resolve um código de barras como o do leitor do PDV: devolve o produto, a
     /// variação (grade) ou a embalagem do varejista a que ele pertence.</summary>
-    public (long Produto, long Variante, long Embalagem)? Lookup(string code)
+    public (long product, long variant, long count)? Lookup(string code)
     {
         code = code.Trim();
         if (code.Length == 0) return null;

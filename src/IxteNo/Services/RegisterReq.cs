@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using IxteNo.Models;
 
 namespace IxteNo.Services;
 

@@ -1,6 +1,5 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
-using IxteNo.Data;
 
 namespace IxteNo.Services;
 
@@ -26,13 +25,12 @@ public class Returns
                 ("$i", id)).Select(x => ((decimal, decimal, string, long?)?)x).FirstOrDefault();
 
     /// <summary>
-    /// Card mode takes card receivables only. Otherwise it takes receivables with no method and no
-    /// customer. In both cases the entry must be pending or reconciled.
+    /// Card mode takes card receivables only (those with a machine). Otherwise it takes the other
+    /// receivables (fiado). In both cases the entry must still be open.
     /// </summary>
     private List<FinRow> Open(long saleId, bool card)
         => _finance.ByRef("venda", saleId).Where(f => f.Kind == "receber"
-            && f.MethodKind == (card ? "cartao" : null) && (f.MethodKind == "cartao"
-                || (f.CustomerId == null && f.MethodKind == null)) && f.Status is "pendente" or "conciliado").ToList();
+            && (f.MachineId != null) == card && f.Status == "aberto").ToList();
 
     public object? Info(long saleId)
     {
@@ -128,7 +126,7 @@ public class Returns
         {
             opens = Open(saleId, mode == "cartao");
             var owed = opens.Sum(f => f.Amount);
-            // Only instalments still pending or reconciled can be reduced. A return larger than
+            // Only instalments still open can be reduced. A return larger than
             // their sum, beyond half a cent of tolerance, is refused.
             if (total > owed + 0.005m) return mode == "cartao"
                 ? $"As parcelas de cartão ainda em aberto somam {owed:0.00}, menos que o valor a devolver ({total:0.00}). O que já foi conciliado precisa ser devolvido em dinheiro ou Pix."

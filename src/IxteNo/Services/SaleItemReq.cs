@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using IxteNo.Data;
 using IxteNo.Services;
 
 namespace IxteNo.Services;
