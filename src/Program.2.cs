@@ -90,9 +90,6 @@ internal static IResult Wrap((int code, JsonNode body) r) => Results.Json(r.body
 internal static bool CmdOp(HttpContext h) => Users.Level(h.User, "estoque") >= 2 || Users.Level(h.User, "compras") >= 1 || Users.Level(h.User, "financeiro") >= 1;
 
 /// <summary>
-/// A missing key or a JSON null yields "". A non-string value makes GetString throw.
-/// </summary>
-/// <summary>
 /// Relatórios restritos: quem não é administrador nem tem acesso ao Financeiro não vê custo,
 /// margem nem valor do estoque.
 /// </summary>

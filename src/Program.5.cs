@@ -67,7 +67,7 @@ partial class Program
             return Results.Ok();
         });
 
-        // Novo código de recuperação (qualquer usuário logado).
+        // Novo código de recuperação (somente administrador: o código redefine a senha de um administrador).
         app.MapPost("/api/me/recovery-code", (HttpContext h, PasswordReq r, Users users, Database d) =>
         {
             // Asks for the current password again before issuing a new code. The code is returned
@@ -78,7 +78,42 @@ partial class Program
             SetRecoveryCode(d, code);
             d.Log("usuário", "Novo código de recuperação gerado.");
             return Results.Ok(new { code });
-        }).RequireAuthorization();
+        }).RequireAuthorization("Admin");
+
+        // ---- Perfis de acesso ----
+        admin.MapGet("/profiles", (Users users) => new
+        {
+            areas = Users.Areas.Select(a => new { key = a.Key, label = a.Label }),
+            profiles = users.Profiles(),
+        });
+
+        admin.MapPost("/profiles", (AccessProfileReq r, Users users, Database d) =>
+        {
+            var err = users.ValidateProfile(r, null, out var perms, out var name);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            var id = users.CreateProfile(name, perms);
+            d.Log("usuário", $"Perfil de acesso \"{name}\" criado.");
+            return Results.Ok(new { id });
+        });
+
+        admin.MapPut("/profiles/{id:long}", (long id, AccessProfileReq r, Users users, Database d) =>
+        {
+            if (users.Profile(id) is null) return Results.NotFound();
+            var err = users.ValidateProfile(r, id, out var perms, out var name);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            users.UpdateProfile(id, name, perms);
+            d.Log("usuário", $"Perfil de acesso \"{name}\" alterado.");
+            return Results.Ok();
+        });
+
+        admin.MapDelete("/profiles/{id:long}", (long id, Users users, Database d) =>
+        {
+            if (users.Profile(id) is not { } p) return Results.NotFound();
+            var err = users.DeleteProfile(p);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            d.Log("usuário", $"Perfil de acesso \"{p.Name}\" excluído.");
+            return Results.Ok();
+        });
 
         // ---- Configurações ----
         admin.MapPost("/settings", (SettingsReq r, Database d) =>
@@ -394,8 +429,8 @@ partial class Program
         // ---- Diagnóstico (para o suporte) ----
         app.MapGet("/api/diagnostics", async (LicenseService lic) =>
         {
-            var (items, lanIp) = await Diagnostics.BuildAsync(port, lan, lic);
-            return Results.Ok(new { items, lanIp });
+            var (items, text) = await Diagnostics.BuildAsync(port, lan, lic);
+            return Results.Ok(new { items, text, lanIp = LanAddresses().FirstOrDefault()?.ToString() });
         }).RequireAuthorization("Admin");
     }
 

@@ -242,9 +242,9 @@ public class OnlineLicense
         {
             var hw = await Task.Run(HardwareInfo.Collect);
             var nonce = Nonce();
-            // Falls back to receipt_doc when fiscal_cnpj is missing. An empty result is sent as
+            // Falls back to receipt_doc when fiscal_cnpj is missing or empty. An empty result is sent as
             // null.
-            var doc = Docs.Digits(_db.Get("fiscal_cnpj") ?? _db.Get("receipt_doc"));
+            var doc = Docs.Digits(_db.Get("fiscal_cnpj") is { Length: > 0 } cnpj ? cnpj : _db.Get("receipt_doc"));
             var body = new Dictionary<string, object?>
             {
                 ["license"] = uuid,
