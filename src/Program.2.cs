@@ -31,10 +31,10 @@ internal static string ApiSector(string p) {
     if (p.StartsWith("/api/reports/stock")) return "estoque";
     if (p.StartsWith("/api/reports/sales")) return "vendas";
     if (p.StartsWith("/api/people")) return "cadastros";
-    if (p.StartsWith("/api/products") || p.StartsWith("/api/product-groups") || p.StartsWith("/api/barcodes") || p.StartsWith("/api/stock") || p.StartsWith("/api/inventories")) return "estoque";
-    if (p.StartsWith("/api/purchases")) return "compras";
-    if (p.StartsWith("/api/sales") || p.StartsWith("/api/fiado") || p.StartsWith("/api/drafts") || p.StartsWith("/api/fiscal/nfce")) return "vendas";
-    if (p.StartsWith("/api/finance") || p.StartsWith("/api/cards") || p.StartsWith("/api/cash") || p.StartsWith("/api/pay-methods")) return "financeiro";
+    if (p.StartsWith("/api/products") || p.StartsWith("/api/groups") || p.StartsWith("/api/lookup") || p.StartsWith("/api/barcodes") || p.StartsWith("/api/stock") || p.StartsWith("/api/inventory")) return "estoque";
+    if (p.StartsWith("/api/purchases") || p.StartsWith("/api/reports/suggestions")) return "compras";
+    if (p.StartsWith("/api/sales") || p.StartsWith("/api/returns") || p.StartsWith("/api/fiado") || p.StartsWith("/api/drafts") || p.StartsWith("/api/fiscal/nfce")) return "vendas";
+    if (p.StartsWith("/api/finance") || p.StartsWith("/api/machines") || p.StartsWith("/api/cash") || p.StartsWith("/api/pay-methods")) return "financeiro";
     return null;
 }
 
@@ -42,9 +42,10 @@ internal static string ApiSector(string p) {
 internal static string[] ApiAlt(string p) {
     // An empty result means only the sector from ApiSector grants access. A non-empty list lets
     // any one of its sectors grant access.
-    if (p.StartsWith("/api/products") || p.StartsWith("/api/product-groups")) return new[] { "estoque", "vendas", "compras" };
+    if (p.StartsWith("/api/products") || p.StartsWith("/api/groups") || p.StartsWith("/api/lookup")) return new[] { "estoque", "vendas", "compras" };
     if (p.StartsWith("/api/people")) return new[] { "cadastros", "vendas", "compras", "financeiro" };
-    if (p.StartsWith("/api/finance/accounts") || p.StartsWith("/api/cards/machines") || p.StartsWith("/api/pay-methods")) return new[] { "financeiro", "vendas" };
+    if (p.StartsWith("/api/finance/accounts") || p.StartsWith("/api/machines") || p.StartsWith("/api/pay-methods")) return new[] { "financeiro", "vendas" };
+    if (p.StartsWith("/api/commissions/sellers")) return new[] { "financeiro", "vendas" };
     return Array.Empty<string>();
 }
 

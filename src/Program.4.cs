@@ -332,5 +332,56 @@ internal partial class Program {
             d.Log("financeiro", "Categoria \"" + ok.Name + "\" alterada.");
             return Results.Ok();
         });
+
+        // ---------- Estoque: produtos, etiquetas internas e importação ----------
+
+        app.MapGet("/api/products", (Products pr, string? q, long? group, string? status, int? page) => {
+            var (rows, total) = pr.Search(q, group, status, page ?? 1, 25);
+            return new { rows, total, pageSize = 25 };
+        });
+        app.MapGet("/api/products/{id:long}", (long id, Products pr) => pr.Get(id) is { } p ? Results.Ok(p) : Results.NotFound());
+        app.MapPost("/api/products", (ProductReq r, Products pr, Database d) => {
+            string? err = pr.Validate(r, null, out ProductReq ok);
+            if (err != null) return Results.BadRequest(new { error = err });
+            long id = pr.Create(ok);
+            d.Log("estoque", "Produto \"" + ok.Name + "\" cadastrado.");
+            return Results.Ok(new { id });
+        });
+        app.MapPut("/api/products/{id:long}", (long id, ProductReq r, Products pr, Database d) => {
+            if (pr.Get(id) == null) return Results.NotFound();
+            string? err = pr.Validate(r, id, out ProductReq ok);
+            if (err != null) return Results.BadRequest(new { error = err });
+            pr.Update(id, ok);
+            d.Log("estoque", "Produto \"" + ok.Name + "\" alterado.");
+            return Results.Ok();
+        });
+        app.MapPost("/api/products/{id:long}/active", (long id, ActiveReq r, Products pr, Database d) => {
+            ProductRow? p = pr.Get(id);
+            if (p == null) return Results.NotFound();
+            pr.SetActive(id, r.Active);
+            d.Log("estoque", "Produto \"" + p.Name + "\" " + (r.Active ? "reativado." : "inativado."));
+            return Results.Ok();
+        });
+        app.MapPost("/api/barcodes/next", (CountReq r, Products pr) => pr.NextBarcodes(r.Count));
+
+        app.MapGet("/api/products/import/template", () =>
+            Results.File(System.Text.Encoding.UTF8.GetBytes(ProductImport.Template()), "text/csv", "modelo-produtos.csv"));
+        app.MapPost("/api/products/import/parse", async (HttpContext h, ProductImport im, string? filename) => {
+            using var mem = new MemoryStream();
+            await h.Request.Body.CopyToAsync(mem);
+            var (err, token, headers, preview) = im.Parse(mem.ToArray(), filename ?? "");
+            if (err != null) return Results.BadRequest(new { error = err });
+            return Results.Ok(new { token, headers, preview, guess = ProductImport.Guess(headers) });
+        });
+        app.MapPost("/api/products/import/plan", (ImportReq r, ProductImport im) => {
+            var (err, plan) = im.Plan(r);
+            return err != null ? Results.BadRequest(new { error = err }) : Results.Ok(plan);
+        });
+        app.MapPost("/api/products/import/run", (ImportReq r, ProductImport im, Database d, HttpContext h) => {
+            var (err, result) = im.Run(r, h.User.Identity?.Name ?? "");
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("estoque", "Produtos importados de planilha.");
+            return Results.Ok(result);
+        });
     }
 }

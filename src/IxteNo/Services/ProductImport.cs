@@ -56,17 +56,20 @@ public class ProductImport
     catch (InvalidDataException) { return ("Formato não suportado. Salve a planilha como .xlsx (Excel) ou .csv e envie de novo.", "", [], []); }
     catch (Exception ex) { return ("Não consegui ler o arquivo: " + ex.Message, "", [], []); }
 
-    // Blank rows are dropped before the header is taken, so the header is the first non-blank row.
-    all = all.Where(r => r.Any(c => !string.IsNullOrWhiteSpace(c))).ToList();   // remove linhas vazias
-    if (all.Count < 2) return ("A planilha precisa ter o cabeçalho e ao menos uma linha de produto.", "", [], []);
+    // Blank rows before the header are dropped, so the header is the first non-blank row. Blank rows
+    // after it stay (Lines skips them), so each row keeps its spreadsheet line number.
+    var lead = all.TakeWhile(r => r.All(string.IsNullOrWhiteSpace)).Count();
+    var filled = all.Count(r => r.Any(c => !string.IsNullOrWhiteSpace(c)));
+    all = all.Skip(lead).ToList();
+    if (filled < 2) return ("A planilha precisa ter o cabeçalho e ao menos uma linha de produto.", "", [], []);
     // The limit counts data rows only, excluding the header.
-    if (all.Count - 1 > MaxRows) return ($"A planilha tem {all.Count - 1} linhas; o limite é {MaxRows} por importação. Divida em partes.", "", [], []);
+    if (filled - 1 > MaxRows) return ($"A planilha tem {filled - 1} linhas; o limite é {MaxRows} por importação. Divida em partes.", "", [], []);
 
     var width = all.Max(r => r.Length);
     // Headers that are missing or blank become "Coluna N", with N being 1-based. Every row is
     // padded to the widest row, so indexes from Guess are always within range.
     var headers = Enumerable.Range(0, width).Select(i => i < all[0].Length && !string.IsNullOrWhiteSpace(all[0][i]) ? all[0][i].Trim() : $"Coluna {i + 1}").ToList();
-    var rows = all.Skip(1).Select(r => Enumerable.Range(0, width).Select(i => i < r.Length ? r[i].Trim() : "").ToArray()).ToList();
+    var rows = Enumerable.Repeat(Array.Empty<string>(), lead).Concat(all.Skip(1)).Select(r => Enumerable.Range(0, width).Select(i => i < r.Length ? r[i].Trim() : "").ToArray()).ToList();
 
     // Expired sessions are only purged when a new file arrives. No timer runs.
     foreach (var stale in Sessions.Where(s => DateTime.Now - s.Value.At > TimeSpan.FromMinutes(30)).Select(s => s.Key).ToList())
@@ -288,6 +291,7 @@ public class ProductImport
     for (int i = 0; i < rows.Count; i++)
     {
       var r = rows[i];
+      if (r.All(string.IsNullOrWhiteSpace)) continue;
       var ln = new Line
       {
         Row = i + 2,

@@ -203,7 +203,7 @@ public class Products
         // Uses c.Packages, which includes inactive packages, so an inactive package's barcode
         // still takes part in duplicate checks.
         foreach (var k in (c.Packages ?? []).Where(k => k.Barcode is not null)) allBarcodes.Add((k.Barcode!, $"{c.Name} {k.Name}"));
-        foreach (var v in variants.Where(v => v.Barcode is not null)) allBarcodes.Add((v.Barcode!, $"{c.Name} {v.Color} {v.Size}".Trim()));
+        foreach (var v in c.Variants!.Where(v => v.Barcode is not null)) allBarcodes.Add((v.Barcode!, $"{c.Name} {v.Color} {v.Size}".Trim()));
         // Codes are compared exactly here, before the database check, so a code reused inside one
         // form is reported as repeated rather than as owned by another product.
         var dupBar = allBarcodes.GroupBy(x => x.Bar).FirstOrDefault(g => g.Count() > 1);
