@@ -132,6 +132,33 @@ partial class Program
 
         admin.MapPost("/restart", () => { Startup.Restart(); return Results.Ok(); });
 
+        // Lidos pela tela de venda em GET /api/settings/receipt, /label e /sales.
+        admin.MapPost("/settings/receipt", (ReceiptSetReq r, Database d) =>
+        {
+            d.Set("receipt_name", r.Name?.Trim() ?? "");
+            d.Set("receipt_doc", r.Doc?.Trim() ?? "");
+            d.Set("receipt_address", r.Address?.Trim() ?? "");
+            d.Set("receipt_phone", r.Phone?.Trim() ?? "");
+            d.Set("receipt_footer", r.Footer?.Trim() ?? "");
+            d.Set("receipt_paper", string.IsNullOrWhiteSpace(r.Paper) ? "80" : r.Paper.Trim());
+            d.Log("config", "Dados do cupom alterados.");
+            return Results.Ok();
+        });
+
+        admin.MapPost("/settings/label", (LabelCfg r, Database d) =>
+        {
+            d.Set("label_cfg", System.Text.Json.JsonSerializer.Serialize(r, System.Text.Json.JsonSerializerOptions.Web));
+            d.Log("config", "Modelo de etiqueta alterado.");
+            return Results.Ok();
+        });
+
+        admin.MapPost("/settings/sales", (SalesSetReq r, Database d) =>
+        {
+            d.Set("allow_neg_stock", r.AllowNegative ? "1" : "0");
+            d.Log("config", r.AllowNegative ? "Venda sem saldo em estoque liberada." : "Venda sem saldo em estoque bloqueada.");
+            return Results.Ok();
+        });
+
         // ---- Cadastro e licença ----
         app.MapPost("/api/license/register", async (RegisterReq r, OnlineLicense ol, LicenseService lic) =>
         {
