@@ -194,8 +194,8 @@ internal partial class Program {
         });
 
         app.MapGet("/api/finance/card", (Cards cd, long? machine) => {
-            var (rows, totalNet, upcoming) = cd.Pending(machine);
-            return Results.Ok(new { rows, totalNet, upcoming });
+            var (rows, gross, net) = cd.Pending(machine);
+            return Results.Ok(new { rows, gross, net });
         });
         app.MapGet("/api/finance/card/batches", (Cards cd) => cd.Batches());
         app.MapPost("/api/finance/card/settle", (SettleReq r, Cards cd, Database d, HttpContext h) => {
@@ -213,7 +213,7 @@ internal partial class Program {
 
         // ---------- Financeiro: DRE gerencial ----------
 
-        app.MapGet("/api/finance/dre", (Dre dr, string month) => {
+        app.MapGet("/api/finance/dre", (Dre dr, string? month) => {
             // An unparsable or missing month falls back to the current month, so the report never
             // fails on bad input; "2024-03" becomes 2024-03-01 and is normalised to the first day.
             var m = DateTime.TryParse(month + "-01", out var x) ? new DateTime(x.Year, x.Month, 1) : new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
@@ -252,7 +252,7 @@ internal partial class Program {
 
         // ---------- Caixa: aberturas e fechamentos de caixa ----------
 
-        app.MapGet("/api/cash/day", (Cash ca, Finance fi, long? account, string day) =>
+        app.MapGet("/api/cash/day", (Cash ca, Finance fi, long? account, string? day) =>
             Results.Ok(ca.Day(account is > 0 ? account.Value : fi.DefaultAccountId(), day)));
         // The limit is clamped to 1..365, so zero, negative or huge values still return a bounded
         // list; 60 when omitted.
@@ -332,6 +332,72 @@ internal partial class Program {
             d.Log("financeiro", "Categoria \"" + ok.Name + "\" alterada.");
             return Results.Ok();
         });
+
+        // ---------- Financeiro: contas a pagar e a receber ----------
+
+        app.MapGet("/api/finance", (Finance fi, string? kind, string? q, string? status, string? from, string? to, long? category, int? page) => {
+            var (rows, total, sum) = fi.Search(kind == "receber" ? "receber" : "pagar", q, status, from, to, page ?? 1, 50, category);
+            return new { rows, total, sum, pageSize = 50 };
+        });
+        app.MapPost("/api/finance", (FinReq r, string? kind, Finance fi, Database d, HttpContext h) => {
+            if (kind is not ("pagar" or "receber")) return Results.BadRequest(new { error = "Tipo de lançamento inválido." });
+            string? err = fi.Validate(r, true, kind, out FinReq ok);
+            if (err != null) return Results.BadRequest(new { error = err });
+            var ids = ok.Schedule is { Length: > 0 }
+                ? fi.CreateSchedule(kind, ok.PersonId, ok.Description, ok.Schedule.Select(x => (x.Amount, x.Due)).ToArray(), ok.Note, null, null, h.User.Identity?.Name, ok.CategoryId)
+                : fi.Create(kind, ok.PersonId, ok.Description, ok.Amount, ok.DueDate, ok.Installments, ok.Note, null, null, h.User.Identity?.Name, ok.CategoryId);
+            d.Log("financeiro", "Conta a " + kind + " \"" + ok.Description + "\" lançada (" + ids.Count + " parcela(s)).");
+            return Results.Ok(new { ids });
+        });
+        app.MapPut("/api/finance/{id:long}", (long id, FinReq r, Finance fi, Database d) => {
+            FinRow? f = fi.Get(id);
+            if (f == null) return Results.NotFound();
+            string? err = fi.Validate(r, false, f.Kind, out FinReq ok) ?? fi.Update(f, ok);
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", "Lançamento nº " + id + " alterado.");
+            return Results.Ok();
+        });
+        app.MapPost("/api/finance/{id:long}/pay", (long id, PayReq r, Finance fi, Database d) => {
+            FinRow? f = fi.Get(id);
+            if (f == null) return Results.NotFound();
+            string? err = fi.Pay(f, r);
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", "Lançamento nº " + id + " baixado.");
+            return Results.Ok();
+        });
+        app.MapPost("/api/finance/{id:long}/unpay", (long id, Finance fi, Database d) => {
+            FinRow? f = fi.Get(id);
+            if (f == null) return Results.NotFound();
+            string? err = fi.Unpay(f);
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", "Baixa do lançamento nº " + id + " estornada.");
+            return Results.Ok();
+        });
+        app.MapDelete("/api/finance/{id:long}", (long id, Finance fi, Database d) => {
+            FinRow? f = fi.Get(id);
+            if (f == null) return Results.NotFound();
+            string? err = fi.Cancel(f);
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", "Lançamento nº " + id + " cancelado.");
+            return Results.Ok();
+        });
+        app.MapPost("/api/finance/{id:long}/category", (long id, CatSetReq r, Finance fi) => {
+            FinRow? f = fi.Get(id);
+            if (f == null) return Results.NotFound();
+            string? err = fi.SetCategory(f, r.CategoryId);
+            return err != null ? Results.BadRequest(new { error = err }) : Results.Ok();
+        });
+        app.MapDelete("/api/finance/categories/{id:long}", (long id, Finance fi, Database d) => {
+            CategoryRow? c = fi.Category(id);
+            if (c == null) return Results.NotFound();
+            string? err = fi.DeleteCategory(c);
+            if (err != null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", "Categoria \"" + c.Name + "\" excluída.");
+            return Results.Ok();
+        });
+
+        // Lida também pela tela de venda; gravar é só do administrador (MapAdmin).
+        app.MapGet("/api/pay-methods", (PayMethods pm, bool? all) => pm.List(onlyActive: all != true));
 
         // ---------- Estoque: produtos, etiquetas internas e importação ----------
 

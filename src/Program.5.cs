@@ -80,6 +80,42 @@ partial class Program
             return Results.Ok(new { code });
         }).RequireAuthorization("Admin");
 
+        // ---- Formas de pagamento (a lista é lida em GET /api/pay-methods) ----
+        admin.MapPost("/pay-methods", (PayMethodReq r, PayMethods pm, Database d) =>
+        {
+            var err = pm.Validate(r, null, out var ok);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            var id = pm.Create(ok);
+            d.Log("financeiro", $"Forma de pagamento \"{ok.Name}\" criada.");
+            return Results.Ok(new { id });
+        });
+
+        admin.MapPut("/pay-methods/{id:long}", (long id, PayMethodReq r, PayMethods pm, Database d) =>
+        {
+            if (pm.Get(id) is null) return Results.NotFound();
+            var err = pm.Validate(r, id, out var ok);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            pm.Update(id, ok);
+            d.Log("financeiro", $"Forma de pagamento \"{ok.Name}\" alterada.");
+            return Results.Ok();
+        });
+
+        admin.MapDelete("/pay-methods/{id:long}", (long id, PayMethods pm, Database d) =>
+        {
+            if (pm.Get(id) is not { } m) return Results.NotFound();
+            var err = pm.Delete(m);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            d.Log("financeiro", $"Forma de pagamento \"{m.Name}\" excluída.");
+            return Results.Ok();
+        });
+
+        admin.MapPost("/pay-methods/{id:long}/move", (long id, MoveReq r, PayMethods pm) =>
+        {
+            if (pm.Get(id) is null) return Results.NotFound();
+            pm.Move(id, r.Dir);
+            return Results.Ok();
+        });
+
         // ---- Perfis de acesso ----
         admin.MapGet("/profiles", (Users users) => new
         {
@@ -259,7 +295,7 @@ partial class Program
             if (Users.Level(h.User, "financeiro") >= 1)
             {
                 var contas = fi.Accounts().Where(a => a.Active).ToList();
-                finance = new { balance = contas.Sum(a => a.Balance), accounts = contas.Count };
+                finance = new { balance = contas.Sum(a => a.Balance), accounts = contas.Count, pagar = fi.Summary("pagar"), receber = fi.Summary("receber"), cartoes = fi.CardsDue() };
             }
             if (Users.Level(h.User, "estoque") >= 1)
             {

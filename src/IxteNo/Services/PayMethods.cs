@@ -144,8 +144,8 @@ public class PayMethods
         if (i < 0 || j < 0 || j >= all.Count) return;
         db.Execute("UPDATE pay_methods SET sort=$s WHERE id=$i", ("$s", all[j].Sort), ("$i", all[i].Id));
         // When both rows share a sort value, a plain swap would change nothing, so the neighbour
-        // is pushed one step past it in the move direction. Example: both at 3 moving down, the
-        // moved row gets 3 and the neighbour 4.
-        db.Execute("UPDATE pay_methods SET sort=$s WHERE id=$i", ("$s", all[i].Sort == all[j].Sort ? all[i].Sort + (dir < 0 ? -1 : 1) : all[i].Sort), ("$i", all[j].Id));
+        // is pushed one step the opposite way. Example: both at 3 moving down, the moved row
+        // keeps 3 and the neighbour gets 2.
+        db.Execute("UPDATE pay_methods SET sort=$s WHERE id=$i", ("$s", all[i].Sort == all[j].Sort ? all[i].Sort + (dir < 0 ? 1 : -1) : all[i].Sort), ("$i", all[j].Id));
     }
 }
