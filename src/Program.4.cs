@@ -333,6 +333,21 @@ internal partial class Program {
             return Results.Ok();
         });
 
+        // ---------- Fiscal: NFC-e das vendas (configuração em MapAdmin) ----------
+
+        app.MapGet("/api/fiscal/nfce/env", (Nfce n) => { var c = n.Config(); return new { enabled = c.Enabled, env = c.Env, serie = c.Serie }; });
+        app.MapGet("/api/fiscal/nfce/list", (Nfce n, string? filter, int? limit) => n.List(filter, limit));
+        app.MapGet("/api/sales/{id:long}/nfce", (long id, Nfce n) => n.Get(id) is { } doc ? Results.Ok(doc) : Results.NotFound());
+        app.MapPost("/api/sales/{id:long}/nfce", async (long id, Nfce n, HttpContext h) => {
+            NfceResult res = await n.Emit(id, h.User.Identity?.Name ?? "");
+            return res.Ok ? Results.Ok(res) : Results.BadRequest(new { error = res.Error, doc = res.Doc });
+        });
+        app.MapPost("/api/fiscal/nfce/{id:long}/cancel", async (long id, NfceCancelReq r, Nfce n) => {
+            NfceResult res = await n.Cancel(id, r.Reason);
+            return res.Ok ? Results.Ok(res) : Results.BadRequest(new { error = res.Error, doc = res.Doc });
+        });
+        app.MapGet("/api/fiscal/nfce/{id:long}/print", (long id, Nfce n) => n.Print(id) is { } p ? Results.Ok(p) : Results.NotFound());
+
         // ---------- Financeiro: contas a pagar e a receber ----------
 
         app.MapGet("/api/finance", (Finance fi, string? kind, string? q, string? status, string? from, string? to, long? category, int? page) => {

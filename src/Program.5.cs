@@ -116,6 +116,31 @@ partial class Program
             return Results.Ok();
         });
 
+        // ---- Fiscal: dados da empresa e NFC-e ----
+        admin.MapGet("/fiscal/config", (Fiscal f) => f.Get());
+
+        admin.MapPost("/fiscal/config", (FiscalCfg r, Fiscal f) =>
+        {
+            var err = f.Validate(r, out var ok);
+            if (err is not null) return Results.BadRequest(new { error = err });
+            f.Save(ok);
+            return Results.Ok(f.Get());
+        });
+
+        admin.MapGet("/fiscal/pending", (Fiscal f) => f.Pending());
+
+        admin.MapPost("/fiscal/apply-defaults", (Fiscal f) => Results.Ok(new { updated = f.ApplyDefaults() }));
+
+        admin.MapGet("/fiscal/nfce/config", (Nfce n) => n.Config());
+
+        admin.MapPost("/fiscal/nfce/config", (NfceEnvReq r, Nfce n) =>
+        {
+            var err = n.SetConfig(r);
+            return err is null ? Results.Ok(n.Config()) : Results.BadRequest(new { error = err });
+        });
+
+        admin.MapPost("/fiscal/nfce/ping", async (Nfce n) => Results.Ok(await n.Ping()));
+
         // ---- Perfis de acesso ----
         admin.MapGet("/profiles", (Users users) => new
         {
