@@ -67,13 +67,22 @@ public class PurchaseTests
     {
         var shop = new Shop();
         var low = shop.Product("Açúcar", 6m, cost: 4m, stock: 3, min: 5);
-        shop.Product("Café", 12m, cost: 8m, stock: 10, min: 5);
+        var coffee = shop.Product("Café", 12m, cost: 8m, stock: 10, min: 5);
         shop.Sell(low, 1, 6m);
+        // Café: 4 sold today and 2 of them returned, 1 sold 59 days ago (inside), 1 sold 60 days ago (outside).
+        var sid = shop.Sell(coffee, 4, 12m);
+        var item = shop.Db.Query("SELECT id FROM sale_items WHERE sale_id=$s", r => r.GetInt64(0), ("$s", sid)).Single();
+        var cash = shop.Get<PayMethods>().List().Single(m => m.Name == "Dinheiro").Id;
+        Assert.Null(shop.Get<Returns>().Create(sid, new ReturnReq([new ReturnItemReq(item, 2)], "", "metodo", cash), "ana", out _));
+        foreach (var days in new[] { 59, 60 })
+            shop.Db.Execute("UPDATE sales SET created_at=datetime('now','localtime',$d) WHERE id=$s", ("$d", $"-{days} days"), ("$s", shop.Sell(coffee, 1, 12m)));
         var full = Shop.J(shop.Get<Reports>().Stock(60, false));
         var row = full.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("id").GetInt64() == low);
         Assert.Equal((2m, true, 1m, 8m), (row.GetProperty("balance").GetDecimal(), row.GetProperty("below").GetBoolean(), row.GetProperty("sold").GetDecimal(), row.GetProperty("value").GetDecimal()));
+        var coffeeRow = full.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("id").GetInt64() == coffee);
+        Assert.Equal((6m, 3m), (coffeeRow.GetProperty("balance").GetDecimal(), coffeeRow.GetProperty("sold").GetDecimal()));
         Assert.Equal(1, full.GetProperty("below").GetInt32());
-        Assert.Equal(88m, full.GetProperty("value").GetDecimal());
+        Assert.Equal(56m, full.GetProperty("value").GetDecimal());
         var limited = Shop.J(shop.Get<Reports>().Stock(60, true));
         Assert.All(limited.GetProperty("rows").EnumerateArray(), r => Assert.Equal(System.Text.Json.JsonValueKind.Null, r.GetProperty("cost").ValueKind));
         Assert.Equal(System.Text.Json.JsonValueKind.Null, limited.GetProperty("value").ValueKind);
@@ -101,5 +110,20 @@ public class PurchaseTests
         Assert.Equal(35m, pu.Get(id)!.Items.Single().Qty);
         Assert.Empty(reports.Suggestions(30, 7));
         Assert.Equal("Atacado", Assert.Single(reports.Suggestions(40, 7)).Supplier);
+    }
+
+    [Fact]
+    public void Suggestion_need_comes_from_the_unrounded_daily_rate()
+    {
+        var shop = new Shop();
+        var beans = shop.Product("Feijão", 9m, stock: 50);
+        shop.Sell(beans, 40, 9m);
+        var pu = shop.Get<Purchases>();
+        var req = new PurchaseReq(shop.Person("Atacado"), null!, 0, null!, [new PurchaseItemReq(null, beans, null, 5, 6m)]);
+        Assert.Null(pu.Validate(req, null, out var items));
+        pu.Create(req, items, "ana");
+        var reports = shop.Get<Reports>();
+        Assert.Equal((0.6667m, 5m), (reports.Suggestions(30, 0).Single().Daily, reports.Suggestions(30, 0).Single().Suggested));
+        Assert.Equal(25m, reports.Suggestions(45, 15).Single().Suggested);
     }
 }

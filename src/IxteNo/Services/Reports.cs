@@ -11,6 +11,16 @@ public class Reports(Database db)
     /// <summary>Dias de vendas usados para a média diária da sugestão de compra.</summary>
     public const int LookBackDays = 60;
 
+    /// <summary>
+    /// Vendido (na unidade do produto) nas vendas concluídas de hoje e dos $d − 1 dias anteriores,
+    /// menos o que voltou dessas vendas.
+    /// </summary>
+    private const string Sold = """
+        COALESCE((SELECT SUM((i.qty-COALESCE((SELECT SUM(ri.qty) FROM sale_return_items ri WHERE ri.sale_item_id=i.id),0))*i.factor)
+                  FROM sale_items i JOIN sales s ON s.id=i.sale_id
+                  WHERE i.product_id=p.id AND s.status='concluida' AND date(s.created_at)>date('now','localtime',$d)),0)
+        """;
+
     private static decimal M(SqliteDataReader r, int i) => r.IsDBNull(i) ? 0m : Convert.ToDecimal(r.GetDouble(i));
 
     /// <summary>Período: datas inválidas ou ausentes viram o mês corrente (do dia 1 até hoje).</summary>
@@ -84,12 +94,11 @@ public class Reports(Database db)
     public object Stock(int days, bool limited)
     {
         days = Math.Max(days, 1);
-        var rows = db.Query("""
+        var rows = db.Query($"""
             SELECT p.id,p.name,p.reference,g.name,p.unit,
                    COALESCE((SELECT SUM(m.qty) FROM stock_movements m WHERE m.product_id=p.id),0),
                    p.min_stock,
-                   COALESCE((SELECT SUM(i.qty*i.factor) FROM sale_items i JOIN sales s ON s.id=i.sale_id
-                             WHERE i.product_id=p.id AND s.status='concluida' AND date(s.created_at)>=date('now','localtime',$d)),0),
+                   {Sold},
                    p.cost_price
             FROM products p LEFT JOIN product_groups g ON g.id=p.group_id WHERE p.active=1 ORDER BY p.name COLLATE NOCASE
             """, r =>
@@ -119,13 +128,12 @@ public class Reports(Database db)
     public List<SugRow> Suggestions(int cover, int lead)
     {
         cover = Math.Max(cover, 0); lead = Math.Max(lead, 0);
-        var list = db.Query("""
+        var list = db.Query($"""
             SELECT p.id,p.name,COALESCE(p.reference,''),p.unit,p.has_variants,COALESCE(p.min_stock,0),
                    COALESCE((SELECT SUM(m.qty) FROM stock_movements m WHERE m.product_id=p.id),0),
                    COALESCE((SELECT SUM((i.qty-i.received_qty)*i.factor) FROM purchase_items i JOIN purchase_orders o ON o.id=i.order_id
                              WHERE i.product_id=p.id AND o.status IN ('aberto','parcial') AND i.qty>i.received_qty),0),
-                   COALESCE((SELECT SUM(i.qty*i.factor) FROM sale_items i JOIN sales s ON s.id=i.sale_id
-                             WHERE i.product_id=p.id AND s.status='concluida' AND date(s.created_at)>=date('now','localtime',$d)),0),
+                   {Sold},
                    (SELECT i.unit_cost/i.factor FROM purchase_items i JOIN purchase_orders o ON o.id=i.order_id
                      WHERE i.product_id=p.id AND o.status<>'cancelado' ORDER BY o.id DESC,i.id DESC LIMIT 1),
                    p.cost_price,
@@ -141,7 +149,7 @@ public class Reports(Database db)
         foreach (var p in list)
         {
             var daily = Math.Round(p.Sold / LookBackDays, 4);
-            var need = Math.Ceiling(daily * (cover + lead) + p.Min - p.Balance - p.OnOrder);
+            var need = Math.Ceiling(p.Sold * (cover + lead) / LookBackDays + p.Min - p.Balance - p.OnOrder);
             if (need <= 0) continue;
             decimal? daysLeft = daily > 0 ? Math.Round(Math.Max(p.Balance, 0) / daily, 1) : null;
             var reason = p.Balance < p.Min ? "Abaixo do mínimo."
