@@ -102,6 +102,33 @@ public class FiscalTests(SefazStub sefaz) : IClassFixture<SefazStub>
     }
 
     [Fact]
+    public async Task Emit_shares_the_discount_exactly_and_declares_package_lines_in_the_product_unit()
+    {
+        var shop = Ready();
+        var nfce = shop.Get<Nfce>();
+        decimal[] prices = [4.99m, 19.90m, 49.90m, 0.10m];
+        var items = prices.Select((price, n) => new SaleItemReq(shop.Product($"Item {n}", price, stock: 5), null, null, 1, price)).ToArray();
+        var res = await nfce.Emit(shop.Sell(new SaleReq(null, 1m, null!, items, [new SalePayReq("dinheiro", 73.89m, null)])).Id, "ana");
+        Assert.True(res.Ok, res.Error);
+        var xml = System.Xml.Linq.XElement.Parse(res.Doc!.Xml(shop.Db)!);
+        var shares = xml.Descendants().Where(e => e.Name.LocalName == "vDesc" && e.Parent!.Name.LocalName == "prod").Select(e => decimal.Parse(e.Value, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal(1.00m, shares.Sum());
+
+        var water = new ProductReq(null!, null!, "Água", null, "UN", null!, null!, null, 2m, null, false, null!, null!, null!, null!, null!, null!, null!,
+            Packages: [new PackageReq(null, "Fardo c/ 12", 12, null, null)]);
+        Assert.Null(shop.Get<Products>().Validate(water, null, out var ok));
+        var id = shop.Get<Products>().Create(ok);
+        shop.Get<Stock>().Manual(new MovementReq(id, null, "entrada", 30, null), "teste", shop.Get<Products>());
+        var pack = shop.Get<Products>().Get(id)!.Packages!.Single().Id;
+        res = await nfce.Emit(shop.Sell(new SaleReq(null, 0, null!, [new SaleItemReq(id, null, pack, 2, 18m)], [new SalePayReq("dinheiro", 36m, null)])).Id, "ana");
+        Assert.True(res.Ok, res.Error);
+        Assert.Equal(6, shop.Balance(id));
+        var prod = System.Xml.Linq.XElement.Parse(res.Doc!.Xml(shop.Db)!).Descendants().Single(e => e.Name.LocalName == "prod");
+        string F(string name) => prod.Elements().Single(e => e.Name.LocalName == name).Value;
+        Assert.Equal(("24.0000", "1.50", "36.00", "24.0000", "1.50"), (F("qCom"), F("vUnCom"), F("vProd"), F("qTrib"), F("vUnTrib")));
+    }
+
+    [Fact]
     public async Task Emit_is_refused_while_company_data_is_incomplete_or_the_sale_is_cancelled()
     {
         var shop = new Shop();

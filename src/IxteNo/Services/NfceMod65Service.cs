@@ -236,18 +236,22 @@ namespace IxteNo.Services
         /// <summary>O XML da NFC-e a partir da venda, seus itens e pagamentos, o cadastro fiscal dos produtos e o da empresa.</summary>
         private XElement Xml(long saleId, decimal discount, decimal total, FiscalCfg co, NfceEnv cfg, string chave, int number, string cnf, DateTime now, string qr)
         {
-            var items = db.Query("SELECT p.code,p.name,COALESCE(p.ncm,''),COALESCE(p.cfop,''),COALESCE(p.cst,''),COALESCE(p.origin,''),COALESCE(p.tax_unit,''),i.qty,i.unit_price,p.unit FROM sale_items i JOIN products p ON p.id=i.product_id WHERE i.sale_id=$s ORDER BY i.id",
-                r => (Code: r.GetString(0), Name: r.GetString(1), Ncm: r.GetString(2), Cfop: r.GetString(3), Cst: r.GetString(4), Origin: r.GetString(5), TaxUnit: r.GetString(6), Qty: M(r, 7), Price: M(r, 8), Unit: r.IsDBNull(9) ? "UN" : r.GetString(9)), ("$s", saleId));
+            var items = db.Query("SELECT p.code,p.name,COALESCE(p.ncm,''),COALESCE(p.cfop,''),COALESCE(p.cst,''),COALESCE(p.origin,''),COALESCE(p.tax_unit,''),i.qty,i.unit_price,p.unit,i.factor FROM sale_items i JOIN products p ON p.id=i.product_id WHERE i.sale_id=$s ORDER BY i.id",
+                r => (Code: r.GetString(0), Name: r.GetString(1), Ncm: r.GetString(2), Cfop: r.GetString(3), Cst: r.GetString(4), Origin: r.GetString(5), TaxUnit: r.GetString(6), Qty: M(r, 7), Price: M(r, 8), Unit: r.IsDBNull(9) ? "UN" : r.GetString(9), Factor: M(r, 10)), ("$s", saleId));
             var pays = db.Query("SELECT method,amount FROM sale_payments WHERE sale_id=$s ORDER BY id", r => (Method: r.GetString(0), Amount: M(r, 1)), ("$s", saleId));
             var simples = co.Crt is "1" or "2" or "4";
             var gross = items.Sum(i => Math.Round(i.Qty * i.Price, 2));
-            decimal given = 0;
+            decimal given = 0, running = 0;
             var det = items.Select((it, n) =>
             {
                 var vProd = Math.Round(it.Qty * it.Price, 2);
-                // O desconto da venda é rateado pelos itens; o último leva o resto dos centavos.
-                var vDesc = n == items.Count - 1 ? discount - given : gross > 0 ? Math.Round(discount * vProd / gross, 2) : 0;
+                // O desconto da venda é rateado pelo total acumulado dos itens: nenhuma parte fica negativa e a soma fecha.
+                running += vProd;
+                var vDesc = gross > 0 ? Math.Round(discount * running / gross, 2) - given : 0;
                 given += vDesc;
+                // Linha de embalagem: quantidade e valor unitário na unidade do produto.
+                var qty = (it.Qty * it.Factor).ToString("0.0000", CultureInfo.InvariantCulture);
+                var unitPrice = (it.Price / it.Factor).ToString("0.00########", CultureInfo.InvariantCulture);
                 var cst = it.Cst.Length > 0 ? it.Cst : co.DefCst.Length > 0 ? co.DefCst : simples ? "102" : "00";
                 var orig = it.Origin.Length > 0 ? it.Origin : co.DefOrigin.Length > 0 ? co.DefOrigin : "0";
                 var unit = it.TaxUnit.Length > 0 ? it.TaxUnit : co.DefTaxUnit.Length > 0 ? co.DefTaxUnit : it.Unit;
@@ -256,10 +260,10 @@ namespace IxteNo.Services
                         new XElement(Ns + "cProd", it.Code), new XElement(Ns + "cEAN", "SEM GTIN"), new XElement(Ns + "xProd", it.Name),
                         new XElement(Ns + "NCM", it.Ncm.Length > 0 ? it.Ncm : "00000000"),
                         new XElement(Ns + "CFOP", it.Cfop.Length > 0 ? it.Cfop : co.DefCfop.Length > 0 ? co.DefCfop : "5102"),
-                        new XElement(Ns + "uCom", unit), new XElement(Ns + "qCom", it.Qty.ToString("0.0000", CultureInfo.InvariantCulture)),
-                        new XElement(Ns + "vUnCom", it.Price.ToString("0.00########", CultureInfo.InvariantCulture)), new XElement(Ns + "vProd", V(vProd)),
-                        new XElement(Ns + "cEANTrib", "SEM GTIN"), new XElement(Ns + "uTrib", unit), new XElement(Ns + "qTrib", it.Qty.ToString("0.0000", CultureInfo.InvariantCulture)),
-                        new XElement(Ns + "vUnTrib", it.Price.ToString("0.00########", CultureInfo.InvariantCulture)),
+                        new XElement(Ns + "uCom", unit), new XElement(Ns + "qCom", qty),
+                        new XElement(Ns + "vUnCom", unitPrice), new XElement(Ns + "vProd", V(vProd)),
+                        new XElement(Ns + "cEANTrib", "SEM GTIN"), new XElement(Ns + "uTrib", unit), new XElement(Ns + "qTrib", qty),
+                        new XElement(Ns + "vUnTrib", unitPrice),
                         vDesc > 0 ? new XElement(Ns + "vDesc", V(vDesc)) : null, new XElement(Ns + "indTot", "1")),
                     new XElement(Ns + "imposto",
                         new XElement(Ns + "ICMS", simples
