@@ -57,7 +57,7 @@ internal partial class Program {
 
         // ---------- Relatórios e compras ----------
 
-        app.MapGet("/api/reports/sales", (Reports rp, HttpContext h, string from, string to) => rp.Sales(from, to, SellerScope(h)));
+        app.MapGet("/api/reports/sales", (Reports rp, HttpContext h, string? from, string? to) => rp.Sales(from, to, SellerScope(h)));
         // Stock report looks back 60 days unless told otherwise; purchase suggestions default to
         // 30 days of cover and 7 days of lead time.
         app.MapGet("/api/reports/stock", (Reports rp, HttpContext h, int? days) => rp.Stock(days ?? 60, SellerScope(h)));
@@ -153,7 +153,7 @@ internal partial class Program {
             var err = ex.Create(id, r, h.User.Identity?.Name, out long ret, out long nid, out decimal rev, out decimal net);
             if (err != null) return Results.BadRequest(new { error = err });
             d.Log("vendas", "Troca: venda nº " + id + " → venda nº " + nid + " (devolução nº " + ret + ").");
-            return Results.Ok(new { returnId = ret, saleId = nid, returnTotal = rev, netTotal = net });
+            return Results.Ok(new { returnId = ret, saleId = nid, returnTotal = rev + net, netTotal = net });
         });
         app.MapGet("/api/returns/{id:long}", (long id, Returns rt) => rt.Info(id) is { } info ? Results.Ok(info) : Results.NotFound());
         app.MapPost("/api/returns/{id:long}", (long id, ReturnReq r, Returns rt, Database d, HttpContext h) => {

@@ -152,7 +152,8 @@ public class SalesTests
         Assert.StartsWith("Venda a prazo precisa", shop.Sell(Sale(p, 1, 90m, new SalePayReq("prazo", 90m, null, 1, "2030-01-01"))).Error);
         var fiado = shop.Get<Fiado>();
         Assert.Equal(90m, (decimal)((dynamic)fiado.Customers(null, false)).totalOpen);
-        Assert.NotNull(fiado.Statement(customer));
+        var statement = Shop.J(fiado.Statement(customer)!);
+        Assert.Equal((DateTime.Today.AddDays(30).ToString("yyyy-MM-dd"), 0m), (statement.GetProperty("nextDue").GetString(), statement.GetProperty("overdueTotal").GetDecimal()));
 
         Assert.NotNull(fiado.Receive(new FiadoReceiveReq(customer, 100m, Method(shop, "Dinheiro"), null!, null), "ana", out _));
         Assert.Null(fiado.Receive(new FiadoReceiveReq(customer, 40m, Method(shop, "Dinheiro"), null!, null), "ana", out var rid));

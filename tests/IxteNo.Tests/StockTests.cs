@@ -133,13 +133,24 @@ public class StockTests
     {
         var import = new Shop().Get<ProductImport>();
         var csv = "Nome;Preço de venda\r\n;\r\n;\r\n;10,00\r\nLápis;2,00\r\n";
-        var (err, token, headers, _) = import.Parse(Encoding.UTF8.GetBytes(csv), "p.csv");
-        Assert.Null(err);
-        var (_, plan) = import.Plan(new ImportReq(token, ProductImport.Guess(headers)));
-        var bad = plan.Items.Single(i => i.Status == "erro");
-        Assert.Equal(4, bad.FirstRow);
-        Assert.StartsWith("Linha 4:", bad.Message);
-        Assert.Equal(5, plan.Items.Single(i => i.Status == "novo").FirstRow);
+        // The same sheet as xlsx: Excel leaves the empty rows 2 and 3 out.
+        static string Row(int r, string name, string price) =>
+            $"<row r=\"{r}\">{(name == "" ? "" : $"<c r=\"A{r}\" t=\"inlineStr\"><is><t>{name}</t></is></c>")}<c r=\"B{r}\" t=\"inlineStr\"><is><t>{price}</t></is></c></row>";
+        var xlsx = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(xlsx, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+            w.Write("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" +
+                Row(1, "Nome", "Preço de venda") + Row(4, "", "10,00") + Row(5, "Lápis", "2,00") + "</sheetData></worksheet>");
+        foreach (var (data, name) in new[] { (Encoding.UTF8.GetBytes(csv), "p.csv"), (xlsx.ToArray(), "p.xlsx") })
+        {
+            var (err, token, headers, _) = import.Parse(data, name);
+            Assert.Null(err);
+            var (_, plan) = import.Plan(new ImportReq(token, ProductImport.Guess(headers)));
+            var bad = plan.Items.Single(i => i.Status == "erro");
+            Assert.Equal(4, bad.FirstRow);
+            Assert.StartsWith("Linha 4:", bad.Message);
+            Assert.Equal(5, plan.Items.Single(i => i.Status == "novo").FirstRow);
+        }
     }
 
     [Fact]

@@ -92,7 +92,7 @@ public class Fiado
             person = new { id = person.Id, name = person.Name, phone = string.IsNullOrWhiteSpace(person.Whatsapp) ? person.Phone : person.Whatsapp, document = person.Document },
             openTotal = openEntries.Sum(x => x.Amount),
             overdueTotal = openEntries.Where(x => x.Due.CompareTo(today) < 0).Sum(x => x.Amount),
-            nextDue = openEntries.Where(x => x.Due.CompareTo(today) < 0).Select(x => x.Due).FirstOrDefault(),
+            nextDue = openEntries.Where(x => x.Due.CompareTo(today) >= 0).Select(x => x.Due).FirstOrDefault(),
             open = openEntries.Select(x => new { id = x.Id, description = x.Description, amount = x.Amount, due = x.Due, saleId = x.SaleId, inst = x.InstNo, instTotal = x.InstTotal, overdue = x.Due.CompareTo(today) < 0 }).ToList(),
             movements = movements.AsEnumerable().Reverse().ToList(),
             receipts,

@@ -205,6 +205,8 @@ public class ProductImport
         };
         cells[col] = val;
       }
+      // Excel leaves empty rows out of the sheet: the gap is filled so each row keeps its sheet number.
+      if (int.TryParse((string)row.Attribute("r"), out var number)) while (rows.Count < number - 1) rows.Add([]);
       // Cells may be sparse or skipped. The row is rebuilt up to its highest column, with gaps
       // filled by "", so column positions match the header.
       rows.Add(cells.Count == 0 ? [] : Enumerable.Range(0, cells.Keys.Max() + 1).Select(i => cells.GetValueOrDefault(i, "")).ToArray());
