@@ -12,7 +12,7 @@ public class Reports(Database db)
     public const int LookBackDays = 60;
 
     /// <summary>
-    /// Vendido (na unidade do produto) nas vendas concluídas de hoje e dos $d − 1 dias anteriores,
+    /// Vendido (na unidade do produto) nas vendas concluídas de hoje e dos N − 1 dias anteriores ($d = "-N days"),
     /// menos o que voltou dessas vendas.
     /// </summary>
     private const string Sold = """
