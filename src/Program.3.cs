@@ -168,34 +168,34 @@ app.MapGet("/api/support/poll", async (SupportService sp, long? msg, long? sig) 
 {
     var res = await sp.PollAsync(msg ?? 0, sig ?? 0);
     return Wrap(res);
-});
+}).RequireAuthorization();
 app.MapPost("/api/support/open", async (SupportOpenReq r, SupportService sp) =>
 {
     if (string.IsNullOrWhiteSpace(r.Subject) || r.Subject.Trim().Length < 3)
         return Results.Json(new { error = "Descreva em poucas palavras o que você precisa." }, statusCode: 400);
     return Wrap(await sp.OpenAsync(r.Subject));
-});
+}).RequireAuthorization();
 app.MapPost("/api/support/message", async (SupportMsgReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("message", new { body = r.Body });
     return Wrap(res);
-});
+}).RequireAuthorization();
 app.MapPost("/api/support/signal", async (SupportSignalReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("signal", new { type = r.Type, payload = r.Payload });
     return Wrap(res);
-});
+}).RequireAuthorization();
 app.MapPost("/api/support/share", async (SupportShareReq r, SupportService sp) =>
 {
     var res = await sp.ForwardAsync("share", new { action = r.Action });
     return Wrap(res);
-});
+}).RequireAuthorization();
 app.MapPost("/api/support/close", async (SupportService sp) =>
 {
     var res = await sp.ForwardAsync("close", new { });
     return Wrap(res);
-});
-app.MapPost("/api/support/forget", (SupportService sp) => { sp.Forget(); return Results.Ok(); });
+}).RequireAuthorization();
+app.MapPost("/api/support/forget", (SupportService sp) => { sp.Forget(); return Results.Ok(); }).RequireAuthorization();
 
 app.MapPost("/api/me/profile", (HttpContext h, ProfileReq r, Users users) =>
 {

@@ -129,7 +129,7 @@ internal partial class Program
                 // Five seconds keeps a slow lookup from holding up the registration form.
                 client.Timeout = TimeSpan.FromSeconds(5);
                 var json = await client.GetStringAsync($"https://viacep.com.br/ws/{digits}/json/");
-                var doc = System.Text.Json.JsonDocument.Parse(json);
+                using var doc = System.Text.Json.JsonDocument.Parse(json);
                 // ViaCEP answers a well-formed but unknown CEP with "erro": true instead of an
                 // HTTP error, so this check is needed to return empty.
                 if (doc.RootElement.TryGetProperty("erro", out var err) && err.ValueKind == System.Text.Json.JsonValueKind.True) return Results.Ok(new { });

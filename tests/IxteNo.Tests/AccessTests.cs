@@ -147,8 +147,9 @@ public class AccessTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Support_without_licence_answers_as_the_code_does()
+    public async Task Support_needs_a_login_and_without_licence_answers_as_the_code_does()
     {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.Client().PostAsJsonAsync("/api/support/share", new { action = "start" })).StatusCode);
         var c = await app.Login();
         Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsJsonAsync("/api/support/open", new { subject = "Preciso de ajuda" })).StatusCode);
         Assert.True((await (await c.GetAsync("/api/support/poll")).Body()).GetProperty("none").GetBoolean());

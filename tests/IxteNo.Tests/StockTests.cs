@@ -51,6 +51,29 @@ public class StockTests
     }
 
     [Fact]
+    public void Edit_renaming_a_variant_or_package_keeps_the_new_one_with_its_old_name()
+    {
+        var products = new Shop().Get<Products>();
+        var shirt = new ProductReq(null!, null!, "Camiseta", null, "UN", null!, null!, null, 40m, null, true, null!, null!, null!, null!, null!, null!, null!,
+            [new VariantReq(null, "Azul", "P", null, null)]);
+        Assert.Null(products.Validate(shirt, null, out var ok));
+        var sid = products.Create(ok);
+        var blue = products.Get(sid)!.Variants.Single().Id;
+        Assert.Null(products.Validate(shirt with { Variants = [new VariantReq(null, "Azul", "P", null, null), new VariantReq(blue, "Verde", "P", null, null)] }, sid, out ok));
+        products.Update(sid, ok);
+        Assert.Equal(["Azul", "Verde"], products.Get(sid)!.Variants.Where(v => v.Active).Select(v => v.Color).Order());
+
+        var pen = new ProductReq(null!, null!, "Caneta", null, "UN", null!, null!, null, 3m, null, false, null!, null!, null!, null!, null!, null!, null!,
+            Packages: [new PackageReq(null, "Caixa c/ 12", 12, null, null)]);
+        Assert.Null(products.Validate(pen, null, out ok));
+        var pid = products.Create(ok);
+        var box = products.Get(pid)!.Packages!.Single().Id;
+        Assert.Null(products.Validate(pen with { Packages = [new PackageReq(box, "Fardo c/ 24", 24, null, null), new PackageReq(null, "Caixa c/ 12", 12, null, null)] }, pid, out ok));
+        products.Update(pid, ok);
+        Assert.Equal(2, products.Get(pid)!.Packages!.Count(k => k.Active));
+    }
+
+    [Fact]
     public void Variants_dropped_without_grade_do_not_count_as_repeated_barcodes()
     {
         var products = new Shop().Get<Products>();

@@ -267,7 +267,7 @@ public class Products
             // Match by id first, then by name ignoring case, so a package resent without its id
             // reuses its row instead of adding a duplicate.
             var m = atuais.FirstOrDefault(e => e.Item1 > 0 && e.Item1 == k.Id);
-            if (m.Item1 == 0) m = atuais.FirstOrDefault(e => string.Equals(e.Item2, k.Name, StringComparison.OrdinalIgnoreCase));
+            if (m.Item1 == 0) m = atuais.FirstOrDefault(e => !list.Any(o => o.Id == e.Item1) && string.Equals(e.Item2, k.Name, StringComparison.OrdinalIgnoreCase));
             if (m.Item1 > 0)
             {
                 bcf.Execute("UPDATE product_packages SET name=$n,factor=$f,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",
@@ -291,12 +291,14 @@ public class Products
         // Esvazia primeiro os códigos: reatribuir uma barra SEM TIRÁ-LA esbarraria na UNIQUE
         // global de código de barras quando a barra troca de variação.
         bcf.Execute("UPDATE product_variants SET barcode=NULL WHERE product_id=$p", ("$p", pid));
-        foreach (var v in list)
+        // Rows sent with an id go first, and a row without one never takes a row another names by
+        // id: a variant renamed in the form and a new one with its old colour and size both stay.
+        foreach (var v in list.OrderBy(x => x.Id is > 0 ? 0 : 1))
         {
             var m = atuais.FirstOrDefault(e => e.Item1 > 0 && e.Item1 == v.Id);
             // Without an id, a variant is matched by colour and size ignoring case, the same key
             // Validate uses to reject repeats.
-            if (m.Item1 == 0) m = atuais.FirstOrDefault(e => string.Equals(e.Item2, v.Color, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Item3, v.Size, StringComparison.OrdinalIgnoreCase));
+            if (m.Item1 == 0) m = atuais.FirstOrDefault(e => !list.Any(o => o.Id == e.Item1) && string.Equals(e.Item2, v.Color, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Item3, v.Size, StringComparison.OrdinalIgnoreCase));
             if (m.Item1 > 0)
             {
                 bcf.Execute("UPDATE product_variants SET color=$c,size=$s,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",

@@ -205,9 +205,9 @@ public class Purchases
         {
             var it = o.Items.FirstOrDefault(i => i.Id == l.ItemId);
             if (it is null) return "Item não pertence a este pedido.";
-            // Each line may receive at most what is still outstanding, so a line can never be
-            // over-received.
-            if (l.Qty > it.Qty - it.Received) return $"\"{it.Product} {it.Variant}\": só faltam {it.Qty - it.Received:0.###} a receber.";
+            // The lines of one item together may receive at most what is still outstanding, so an
+            // item can never be over-received.
+            if (lines.Where(x => x.ItemId == it.Id).Sum(x => x.Qty) > it.Qty - it.Received) return $"\"{it.Product} {it.Variant}\": só faltam {it.Qty - it.Received:0.###} a receber.";
         }
         if ((r.InvoiceNo?.Trim().Length ?? 0) > 30) return "O número da nota fiscal aceita até 30 caracteres.";
         var nf = string.IsNullOrWhiteSpace(r.InvoiceNo) ? "" : " · NF " + r.InvoiceNo.Trim();
