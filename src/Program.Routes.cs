@@ -126,7 +126,7 @@ internal partial class Program {
 
         // ---------- Vendas ----------
 
-        app.MapGet("/api/lookup", (string code, Products pr) => { if (pr.Lookup(code) is { } f) return Results.Ok(new { productId = f.product, variantId = f.variant, countId = f.count }); return Results.NotFound(); });
+        app.MapGet("/api/lookup", (string code, Products pr) => { if (pr.Lookup(code) is { } f) return Results.Ok(new { productId = f.product, variantId = f.variant, countId = f.package }); return Results.NotFound(); });
         // Page size is fixed at 25 on both the query and the response, so the client can compute
         // page counts from total.
         app.MapGet("/api/sales", (Sales sa, string? q, string? status, string? from, string? to, int? page) => { var (l, total, paidPage) = sa.Search(q, status, from, to, page ?? 1, 25); return new { items = l, total, pagePaid = paidPage, pageSize = 25 }; });

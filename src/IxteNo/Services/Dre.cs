@@ -128,22 +128,22 @@ public class Dre
 	        object? projection = null;
 	        if (year == today.Year)
 	        {
-	            int axis = today.Month;
+	            int thisMonth = today.Month;
 	            // Closed months are those before the current one; empty months are skipped so that
 	            // gaps do not pull the average down. With fewer than three, whatever exists is
 	            // used.
-	            var closed = months.Take(axis - 1).Where(m => m.ReceitaLiquida > 0 || m.DespesasTotal > 0).TakeLast(3).ToList();
+	            var closed = months.Take(thisMonth - 1).Where(m => m.ReceitaLiquida > 0 || m.DespesasTotal > 0).TakeLast(3).ToList();
 	            // With no closed months, the forecast months are zero.
 	            decimal Avg(Func<DreMonth, decimal> f) => closed.Count > 0 ? closed.Average(f) : 0;
 	            // Forecast covers only the months after the current one; in December the range is
 	            // empty.
-	            var forecast = Enumerable.Range(axis + 1, 12 - axis).Select(i => new { month = $"{year}-{i:00}", receitaLiquida = Math.Round(Avg(m => m.ReceitaLiquida), 2), saidas = Math.Round(Avg(m => m.Saidas), 2), resultado = Math.Round(Avg(m => m.Resultado), 2) }).ToList();
-	            var pm = MonthProjection(months[axis - 1], today);
+	            var forecast = Enumerable.Range(thisMonth + 1, 12 - thisMonth).Select(i => new { month = $"{year}-{i:00}", receitaLiquida = Math.Round(Avg(m => m.ReceitaLiquida), 2), saidas = Math.Round(Avg(m => m.Saidas), 2), resultado = Math.Round(Avg(m => m.Resultado), 2) }).ToList();
+	            var pm = MonthProjection(months[thisMonth - 1], today);
 	            // The projection object is anonymous, so its fields are read by reflection;
 	            // renaming them in MonthProjection breaks this at runtime.
-	            projection = new { closedCount = closed.Count, current = pm, forecast, totalProjectedReceita = months.Take(axis - 1).Sum(m => m.ReceitaLiquida) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("receitaLiquida")!.GetValue(pm)!)) + forecast.Sum(f => f.receitaLiquida),
-	                totalProjectedSaida = months.Take(axis - 1).Sum(m => m.Saidas) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("saidas")!.GetValue(pm)!)) + forecast.Sum(f => f.saidas),
-	                totalProjectedResultado = months.Take(axis - 1).Sum(m => m.Resultado) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("resultado")!.GetValue(pm)!)) + forecast.Sum(f => f.resultado) };
+	            projection = new { closedCount = closed.Count, current = pm, forecast, totalProjectedReceita = months.Take(thisMonth - 1).Sum(m => m.ReceitaLiquida) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("receitaLiquida")!.GetValue(pm)!)) + forecast.Sum(f => f.receitaLiquida),
+	                totalProjectedSaida = months.Take(thisMonth - 1).Sum(m => m.Saidas) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("saidas")!.GetValue(pm)!)) + forecast.Sum(f => f.saidas),
+	                totalProjectedResultado = months.Take(thisMonth - 1).Sum(m => m.Resultado) + (pm is null ? 0 : (decimal)(pm.GetType().GetProperty("resultado")!.GetValue(pm)!)) + forecast.Sum(f => f.resultado) };
 	        }
 	        return new { year, months, total, prev, projection };
 	    }

@@ -61,7 +61,7 @@ public class Exchanges(Database db, Returns returns, Sales sales,
         };
         var serr = _sales.Resolve(sale, out var resolved);
         if (serr is not null) return serr;
-        var verr = _sales.Validate(resolved!, out var total, out var applied);
+        var verr = _sales.Validate(resolved, out var subtotal, out var total);
         if (verr is not null) return verr;
 
         // 3) A diferença a devolver em dinheiro: a conta é exigida ANTES de gravar qualquer coisa.
@@ -90,7 +90,7 @@ public class Exchanges(Database db, Returns returns, Sales sales,
         var err2 = _returns.CreateEx(saleId, ret, user, dry: false, internalExchange: true,
                                      out returnId, out _);
         if (err2 is not null) return err2;
-        newSaleId = _sales.Create(resolved!, total, applied, user);
+        newSaleId = _sales.Create(resolved, subtotal, total, user);
 
         // Guarda o vínculo entre a devolução e a venda nova, nos dois sentidos.
         _db.Execute("UPDATE sale_returns SET exchange_sale_id=$s WHERE id=$r",

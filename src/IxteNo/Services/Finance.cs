@@ -3,10 +3,10 @@ using Microsoft.Data.Sqlite;
 
 namespace IxteNo.Services {
 public class Finance {
-    Database ark;
+    Database db;
     const string Sel = "SELECT f.id,f.kind,f.person_id,pe.name,f.description,f.amount,f.due_date,f.status,f.paid_at,f.paid_amount,f.method,f.note,f.ref_type,f.ref_id,f.inst_no,f.inst_total,f.account_id,ac.name,f.machine_id,mc.name,f.fee_estimate,f.card_kind,f.batch_id,f.category_id,ca.name FROM fin_entries f LEFT JOIN fin_categories ca ON ca.id=f.category_id LEFT JOIN people pe ON pe.id=f.person_id LEFT JOIN fin_accounts ac ON ac.id=f.account_id LEFT JOIN card_machines mc ON mc.id=f.machine_id";
     public static readonly string[] Methods = { "dinheiro", "pix", "boleto", "transferencia", "cartao", "cheque", "outro" };
-    public Finance(Database db) => ark = db;
+    public Finance(Database db) => this.db = db;
     static string Today => DateTime.Now.ToString("yyyy-MM-dd");
     static string? S(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
     /// <summary>
@@ -20,7 +20,7 @@ public class Finance {
 
     // ---------- consultas ----------
 
-    public (List<FinRow> List, int Total, decimal SoTotal) Search(string kind, string? q, string? status, string? from, string? to, int page, int size, long? categoryId = null) {
+    public (List<FinRow> List, int Total, decimal Sum) Search(string kind, string? q, string? status, string? from, string? to, int page, int size, long? categoryId = null) {
         var where = new List<string> { "f.kind=$k" };
         var par = new List<(string, object?)> { ("$k", kind) };
         if (!string.IsNullOrWhiteSpace(q)) { where.Add("(f.description LIKE $q COLLATE NOCASE OR pe.name LIKE $q COLLATE NOCASE)"); par.Add(("$q", "%" + q.Trim() + "%")); }
@@ -39,20 +39,20 @@ public class Finance {
         string ws = "WHERE " + string.Join(" AND ", where);
         // The totals query joins people only because the text filter can match the person's name.
         // Its WHERE clause must stay identical to the one used for the list.
-        var tot = ark.Query("SELECT COUNT(*),COALESCE(SUM(f.amount),0) FROM fin_entries f LEFT JOIN people pe ON pe.id=f.person_id " + ws,
+        var tot = db.Query("SELECT COUNT(*),COALESCE(SUM(f.amount),0) FROM fin_entries f LEFT JOIN people pe ON pe.id=f.person_id " + ws,
             r => (r.GetInt32(0), Convert.ToDecimal(r.GetDouble(1))), par.ToArray()).First();
         // A page below 1 is treated as page 1. Example: page 3 with size 20 gives offset 40.
         var p2 = par.Concat(new (string, object?)[] { ("$lim", size), ("$off", (Math.Max(page, 1) - 1) * size) }).ToArray();
         // Paid entries are listed by most recent payment first, and everything else by due date.
         // The id is the tiebreaker so paging stays stable.
         var order = status == "pago" ? "f.paid_at DESC, f.id DESC" : "f.due_date, f.id";
-        var list = ark.Query($"{Sel} {ws} ORDER BY {order} LIMIT $lim OFFSET $off", Map, p2);
+        var list = db.Query($"{Sel} {ws} ORDER BY {order} LIMIT $lim OFFSET $off", Map, p2);
         return (list, tot.Item1, tot.Item2);
     }
 
     // Entradas vindas de cartão (machine_id preenchido). `machine` filtra uma maquininha específica.
     public List<FinRow> CardEntries(long? machine, string status)
-        => ark.Query(Sel + " WHERE f.kind='receber' AND f.machine_id IS NOT NULL AND f.status=$s " + (machine > 0 ? "AND f.machine_id=$m" : "") + " ORDER BY f.due_date, f.id",
+        => db.Query(Sel + " WHERE f.kind='receber' AND f.machine_id IS NOT NULL AND f.status=$s " + (machine > 0 ? "AND f.machine_id=$m" : "") + " ORDER BY f.due_date, f.id",
             Map, machine > 0 ? new (string, object?)[] { ("$s", status), ("$m", machine) } : new (string, object?)[] { ("$s", status) });
 
     // Marca as entradas selecionadas (em aberto) como sendo desta maquininha.
@@ -60,38 +60,38 @@ public class Finance {
         // The fee is estimated per entry from its own amount and rounded to cents. Example: 100.00
         // at 2.5% stores 2.50.
         foreach (var id in ids)
-            ark.Execute("UPDATE fin_entries SET machine_id=$m,card_kind=$k,fee_estimate=ROUND(amount*$p/100.0,2) WHERE id=$i",
+            db.Execute("UPDATE fin_entries SET machine_id=$m,card_kind=$k,fee_estimate=ROUND(amount*$p/100.0,2) WHERE id=$i",
                 ("$m", machineId), ("$k", kind), ("$p", (double)feePct), ("$i", id));
     }
 
     // Lançamentos gerados por um movimento (ref_type + ref_id): venda, compra, taxa_cartao.
-    public List<FinRow> ByRef(string refType, long refId) => ark.Query(Sel + " WHERE f.ref_type=$t AND f.ref_id=$r ORDER BY f.due_date, f.id", Map, ("$t", refType), ("$r", refId));
+    public List<FinRow> ByRef(string refType, long refId) => db.Query(Sel + " WHERE f.ref_type=$t AND f.ref_id=$r ORDER BY f.due_date, f.id", Map, ("$t", refType), ("$r", refId));
 
     // Há pelo menos uma parcela de cartão dessa venda conciliada? Aí ela não pode ser cancelada.
-    public bool HasSettledCard(string refType, long refId) => ark.Query("SELECT 1 FROM fin_entries WHERE ref_type=$t AND ref_id=$r AND batch_id IS NOT NULL AND status='pago'", x => 1, ("$t", refType), ("$r", refId)).Count > 0;
-    public void CancelByRef(string refType, long refId) => ark.Execute("UPDATE fin_entries SET status='cancelado' WHERE ref_type=$t AND ref_id=$r AND status<>'cancelado'", ("$t", refType), ("$r", refId));
+    public bool HasSettledCard(string refType, long refId) => db.Query("SELECT 1 FROM fin_entries WHERE ref_type=$t AND ref_id=$r AND batch_id IS NOT NULL AND status='pago'", x => 1, ("$t", refType), ("$r", refId)).Count > 0;
+    public void CancelByRef(string refType, long refId) => db.Execute("UPDATE fin_entries SET status='cancelado' WHERE ref_type=$t AND ref_id=$r AND status<>'cancelado'", ("$t", refType), ("$r", refId));
 
-    public FinRow? Get(long id) => ark.Query(Sel + " WHERE f.id=$i", Map, ("$i", id)).FirstOrDefault();
+    public FinRow? Get(long id) => db.Query(Sel + " WHERE f.id=$i", Map, ("$i", id)).FirstOrDefault();
 
     public object Summary(string kind) {
         string t = Today, soon = DateTime.Now.AddDays(7).ToString("yyyy-MM-dd"), mes = DateTime.Now.ToString("yyyy-MM-01");
         // Each sum or count is always restricted to the given kind, and the extra conditions are
         // appended after it.
-        decimal sum(string cond, params (string, object?)[] p) => Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind=$k AND " + cond, r => r.GetDouble(0), new (string, object?)[] { ("$k", kind) }.Concat(p).ToArray()).First());
-        int cnt(string cond, params (string, object?)[] p) => ark.Query("SELECT COUNT(*) FROM fin_entries WHERE kind=$k AND " + cond, r => r.GetInt32(0), new (string, object?)[] { ("$k", kind) }.Concat(p).ToArray()).First();
+        decimal sum(string cond, params (string, object?)[] p) => Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind=$k AND " + cond, r => r.GetDouble(0), new (string, object?)[] { ("$k", kind) }.Concat(p).ToArray()).First());
+        int cnt(string cond, params (string, object?)[] p) => db.Query("SELECT COUNT(*) FROM fin_entries WHERE kind=$k AND " + cond, r => r.GetInt32(0), new (string, object?)[] { ("$k", kind) }.Concat(p).ToArray()).First();
         return new {
             vencido = sum("status='aberto' AND due_date<$t", ("$t", t)), qtdVencido = cnt("status='aberto' AND due_date<$t", ("$t", t)),
             hoje = sum("status='aberto' AND due_date=$t", ("$t", t)), qtdHoje = cnt("status='aberto' AND due_date=$t", ("$t", t)),
             aVencer = sum("status='aberto' AND due_date>$t AND due_date<=$n", ("$t", t), ("$n", soon)),
             emAberto = sum("status='aberto'"),
-            pagoNoMes = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind=$k AND status='pago' AND paid_at>=$m",
+            pagoNoMes = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind=$k AND status='pago' AND paid_at>=$m",
                 r => r.GetDouble(0), ("$k", kind), ("$m", mes)).First()),
         };
     }
 
     public object CardsDue() {
         // Counts open card receivables that are due today or earlier.
-        var r = ark.Query("SELECT COUNT(*),COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status='aberto' AND machine_id IS NOT NULL AND due_date<=$t",
+        var r = db.Query("SELECT COUNT(*),COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status='aberto' AND machine_id IS NOT NULL AND due_date<=$t",
             x => (x.GetInt32(0), Convert.ToDecimal(x.GetDouble(1))), ("$t", Today)).First();
         return new { qtd = r.Item1, valor = r.Item2 };
     }
@@ -111,8 +111,8 @@ public class Finance {
         if (c.Amount <= 0) return "Informe um valor maior que zero.";
         if (!DateTime.TryParse(c.DueDate, out _)) return "Informe o vencimento.";
         // Ids of zero or less are treated as "none" and skip the existence check.
-        if (c.PersonId is > 0 && ark.Query("SELECT 1 FROM people WHERE id=$i", x => 1, ("$i", c.PersonId)).Count == 0) return "Pessoa não encontrada.";
-        if (c.CategoryId is > 0 && ark.Query("SELECT 1 FROM fin_categories WHERE id=$i AND kind=$k AND active=1", x => 1, ("$i", c.CategoryId), ("$k", kind)).Count == 0)
+        if (c.PersonId is > 0 && db.Query("SELECT 1 FROM people WHERE id=$i", x => 1, ("$i", c.PersonId)).Count == 0) return "Pessoa não encontrada.";
+        if (c.CategoryId is > 0 && db.Query("SELECT 1 FROM fin_categories WHERE id=$i AND kind=$k AND active=1", x => 1, ("$i", c.CategoryId), ("$k", kind)).Count == 0)
             return "Categoria inválida para este tipo de lançamento.";
         if (create && c.Schedule is { Length: > 0 }) {
             if (c.Schedule.Length > 60) return "No máximo 60 parcelas.";
@@ -137,7 +137,7 @@ public class Finance {
         // Any reference type other than venda, compra or taxa_cartao maps to the "outras" system
         // category. Returns null when no such category exists for the kind.
         string sys = refType == "venda" ? "venda" : refType == "compra" ? "compra" : refType == "taxa_cartao" ? "taxa_cartao" : "outras";
-        return ark.Query("SELECT id FROM fin_categories WHERE sys=$s AND kind=$k", x => x.GetInt64(0), ("$s", sys), ("$k", kind)).Select(id => (long?)id).FirstOrDefault();
+        return db.Query("SELECT id FROM fin_categories WHERE sys=$s AND kind=$k", x => x.GetInt64(0), ("$s", sys), ("$k", kind)).Select(id => (long?)id).FirstOrDefault();
     }
 
     // Gera N parcelas mensais a partir da data do 1º vencimento. Devolve os ids criados.
@@ -169,12 +169,12 @@ public class Finance {
         var ids = new List<long>();
         for (int i = 0; i < parcels.Length; i++) {
             // inst_no is 1-based, and inst_total is the number of parcels actually inserted.
-            ark.Execute("INSERT INTO fin_entries(kind,person_id,description,amount,due_date,note,ref_type,ref_id,inst_no,inst_total,created_by,category_id) VALUES($k,$p,$d,$a,$due,$n,$rt,$ri,$no,$tot,$u,$cat)",
+            db.Execute("INSERT INTO fin_entries(kind,person_id,description,amount,due_date,note,ref_type,ref_id,inst_no,inst_total,created_by,category_id) VALUES($k,$p,$d,$a,$due,$n,$rt,$ri,$no,$tot,$u,$cat)",
                 ("$k", kind), ("$p", personId is > 0 ? personId : (long?)null), ("$d", description), ("$a", (double)parcels[i].Amount), ("$due", parcels[i].Due), ("$n", note),
                 ("$rt", refType), ("$ri", refId), ("$no", i + 1), ("$tot", parcels.Length), ("$u", user), ("$cat", cat));
             // The new id is read right after each insert, before the next one replaces
             // last_insert_rowid.
-            ids.Add(ark.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First());
+            ids.Add(db.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First());
         }
         return ids;
     }
@@ -182,7 +182,7 @@ public class Finance {
     public string? Update(FinRow cur, FinReq r) {
         if (cur.Status != "aberto") return "Só lançamentos em aberto podem ser editados. Estorne o pagamento primeiro.";
         // When no category is sent, the current one is kept through COALESCE.
-        ark.Execute("UPDATE fin_entries SET person_id=$p,description=$d,amount=$a,due_date=$due,note=$n,category_id=COALESCE($cat,category_id) WHERE id=$i",
+        db.Execute("UPDATE fin_entries SET person_id=$p,description=$d,amount=$a,due_date=$due,note=$n,category_id=COALESCE($cat,category_id) WHERE id=$i",
             ("$p", r.PersonId is > 0 ? r.PersonId : (long?)null), ("$d", r.Description), ("$a", (double)r.Amount), ("$due", DateTime.Parse(r.DueDate).ToString("yyyy-MM-dd")), ("$n", r.Note),
             ("$cat", r.CategoryId is > 0 ? r.CategoryId : (long?)null), ("$i", cur.Id));
         return null;
@@ -193,18 +193,18 @@ public class Finance {
         if (cur.Status == "cancelado") return "Lançamento cancelado.";
         // A taxa do cartão é sempre "Taxas de cartão". Aqui não dá pra mudar o que o sistema cravou.
         if (cur.RefType == "taxa_cartao") return "A taxa de cartão é lançada pelo sistema e fica sempre em Taxas de cartão.";
-        if (ark.Query("SELECT 1 FROM fin_categories WHERE id=$i AND kind=$k AND active=1", x => 1, ("$i", categoryId), ("$k", cur.Kind)).Count == 0)
+        if (db.Query("SELECT 1 FROM fin_categories WHERE id=$i AND kind=$k AND active=1", x => 1, ("$i", categoryId), ("$k", cur.Kind)).Count == 0)
             return "Categoria inválida para este tipo de lançamento.";
-        ark.Execute("UPDATE fin_entries SET category_id=$c WHERE id=$i", ("$c", categoryId), ("$i", cur.Id));
+        db.Execute("UPDATE fin_entries SET category_id=$c WHERE id=$i", ("$c", categoryId), ("$i", cur.Id));
         return null;
     }
 
     // O caixa da conta já foi fechado neste dia? Ninguém mexe depois disso.
-    public bool ClosedDay(long? accountId, string? day) => accountId > 0 && day != null && ark.Query("SELECT 1 FROM cash_closings WHERE account_id=$a AND day=$d AND reopened_at IS NULL", x => 1, ("$a", accountId), ("$d", day)).Count > 0;
+    public bool ClosedDay(long? accountId, string? day) => accountId > 0 && day != null && db.Query("SELECT 1 FROM cash_closings WHERE account_id=$a AND day=$d AND reopened_at IS NULL", x => 1, ("$a", accountId), ("$d", day)).Count > 0;
     public string ClosedMsg(long? accountId, string day) => $"O caixa de {DateTime.Parse(day):dd/MM/yyyy} da conta {Account(accountId.GetValueOrDefault())?.Name} já foi fechado. Reabra o fechamento em Financeiro → Fechamento de caixa para mexer nesse dia.";
 
     // Conta padrão ao lançar pagamento/recebimento avulso: a 1ª conta ativa.
-    public long DefaultAccountId() => ark.Query("SELECT id FROM fin_accounts WHERE active=1 ORDER BY id LIMIT 1", x => x.GetInt64(0)).FirstOrDefault();
+    public long DefaultAccountId() => db.Query("SELECT id FROM fin_accounts WHERE active=1 ORDER BY id LIMIT 1", x => x.GetInt64(0)).FirstOrDefault();
 
     // Baixa. O valor de fato (a maquininha desconta taxa) é lançado como entrada separada, em Financeiro → Conciliar cartões.
     public string? Pay(FinRow cur, PayReq r) {
@@ -220,19 +220,19 @@ public class Finance {
         string method = Methods.Contains(r.Method) ? r.Method! : "outro";
         // Without a chosen account, the first active account is used. It yields 0 when none
         // exists, and the check below then rejects it.
-        var acct = cur.MachineId is null ? (r.AccountId > 0 ? r.AccountId : ark.Query("SELECT id FROM fin_accounts WHERE active=1 ORDER BY id LIMIT 1", x => x.GetInt64(0)).FirstOrDefault()) : null;
-        if (ark.Query("SELECT 1 FROM fin_accounts WHERE id=$i AND active=1", x => 1, ("$i", acct)).Count == 0)
+        var acct = cur.MachineId is null ? (r.AccountId > 0 ? r.AccountId : db.Query("SELECT id FROM fin_accounts WHERE active=1 ORDER BY id LIMIT 1", x => x.GetInt64(0)).FirstOrDefault()) : null;
+        if (db.Query("SELECT 1 FROM fin_accounts WHERE id=$i AND active=1", x => 1, ("$i", acct)).Count == 0)
             return "Escolha a conta ou caixa. Cadastre em Financeiro → Contas e caixas.";
         // The closed-day check uses the payment date, not the due date.
         if (ClosedDay(acct, atDate.ToString("yyyy-MM-dd"))) return ClosedMsg(acct, atDate.ToString("yyyy-MM-dd"));
-        ark.Execute("UPDATE fin_entries SET status='pago',paid_at=$at,paid_amount=$a,method=$m,account_id=$ac,note=COALESCE($n,note) WHERE id=$i",
+        db.Execute("UPDATE fin_entries SET status='pago',paid_at=$at,paid_amount=$a,method=$m,account_id=$ac,note=COALESCE($n,note) WHERE id=$i",
             ("$ac", acct), ("$at", atDate.ToString("yyyy-MM-dd")), ("$a", (double)Math.Round(paid, 2)), ("$m", method), ("$n", string.IsNullOrWhiteSpace(r.Note) ? null : r.Note.Trim()), ("$i", cur.Id));
         return null;
     }
 
     public string? Unpay(FinRow cur) {
         if (cur.Status != "pago") return "Este lançamento não está pago.";
-        var rcptId = ark.Query("SELECT receipt_id FROM fin_entries WHERE id=$i AND receipt_id IS NOT NULL", x => x.GetInt64(0), ("$i", cur.Id)).FirstOrDefault();
+        var rcptId = db.Query("SELECT receipt_id FROM fin_entries WHERE id=$i AND receipt_id IS NOT NULL", x => x.GetInt64(0), ("$i", cur.Id)).FirstOrDefault();
         // A settlement coming from a receipt or a card batch must be undone at its source, so both
         // are checked before reopening.
         if (rcptId > 0) return $"Esta baixa veio de um recebimento de fiado (recibo nº {rcptId}): desfaça pelo recibo, em Vendas → Fiado.";
@@ -242,13 +242,13 @@ public class Finance {
         if (ClosedDay(cur.AccountId, cur.PaidAt)) return ClosedMsg(cur.AccountId, cur.PaidAt);
         // All settlement fields are cleared together so the entry is plain open again and leaves
         // the account balance.
-        ark.Execute("UPDATE fin_entries SET status='aberto',paid_at=NULL,paid_amount=NULL,method=NULL,account_id=NULL WHERE id=$i", ("$i", cur.Id));
+        db.Execute("UPDATE fin_entries SET status='aberto',paid_at=NULL,paid_amount=NULL,method=NULL,account_id=NULL WHERE id=$i", ("$i", cur.Id));
         return null;
     }
 
     public string? Cancel(FinRow cur) {
         if (cur.Status != "aberto") return "Só lançamentos em aberto podem ser cancelados.";
-        ark.Execute("UPDATE fin_entries SET status='cancelado' WHERE id=$i", ("$i", cur.Id));
+        db.Execute("UPDATE fin_entries SET status='cancelado' WHERE id=$i", ("$i", cur.Id));
         return null;
     }
 
@@ -262,10 +262,10 @@ public class Finance {
     /// because the false comparison orders first.
     /// </summary>
     public List<CategoryRow> Categories(string? kind = null, bool onlyActive = false)
-        => ark.Query($"{CatSel} WHERE 1=1 {(kind is "pagar" or "receber" ? "AND c.kind=$k" : "")} {(onlyActive ? "AND c.active=1" : "")} ORDER BY c.kind DESC, (c.sys='outras'), c.name COLLATE NOCASE",
+        => db.Query($"{CatSel} WHERE 1=1 {(kind is "pagar" or "receber" ? "AND c.kind=$k" : "")} {(onlyActive ? "AND c.active=1" : "")} ORDER BY c.kind DESC, (c.sys='outras'), c.name COLLATE NOCASE",
             CatMap, kind is "pagar" or "receber" ? new (string, object?)[] { ("$k", kind) } : Array.Empty<(string, object?)>());
 
-    public CategoryRow? Category(long id) => ark.Query(CatSel + " WHERE c.id=$i", CatMap, ("$i", id)).FirstOrDefault();
+    public CategoryRow? Category(long id) => db.Query(CatSel + " WHERE c.id=$i", CatMap, ("$i", id)).FirstOrDefault();
 
     public string? ValidateCategory(CategoryReq r, long? id, out CategoryReq c) {
         var cur = id is { } ci ? Category(ci) : null;
@@ -273,7 +273,7 @@ public class Finance {
         c = r with { Name = r.Name?.Trim(), Kind = cur?.Kind ?? r.Kind };
         if (string.IsNullOrWhiteSpace(c.Name)) return "Informe o nome da categoria.";
         if (c.Kind is not ("pagar" or "receber")) return "Informe se é de receita (a receber) ou de despesa (a pagar).";
-        var dupe = ark.Query("SELECT id FROM fin_categories WHERE kind=$k AND name=$n COLLATE NOCASE", x => x.GetInt64(0), ("$k", c.Kind), ("$n", c.Name)).FirstOrDefault();
+        var dupe = db.Query("SELECT id FROM fin_categories WHERE kind=$k AND name=$n COLLATE NOCASE", x => x.GetInt64(0), ("$k", c.Kind), ("$n", c.Name)).FirstOrDefault();
         // A case-insensitive match on the record itself is not treated as a duplicate.
         if (dupe != 0 && dupe != id) return "Já existe uma categoria com esse nome.";
         // System categories cannot be deactivated; they are also protected from deletion below.
@@ -282,17 +282,17 @@ public class Finance {
     }
 
     public long CreateCategory(CategoryReq r) {
-        ark.Execute("INSERT INTO fin_categories(name,kind) VALUES($n,$k)", ("$n", r.Name), ("$k", r.Kind));
-        return ark.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First();
+        db.Execute("INSERT INTO fin_categories(name,kind) VALUES($n,$k)", ("$n", r.Name), ("$k", r.Kind));
+        return db.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First();
     }
 
-    public void UpdateCategory(long id, CategoryReq r) => ark.Execute("UPDATE fin_categories SET name=$n,active=$a WHERE id=$i", ("$n", r.Name), ("$a", r.Active == false ? 0 : 1), ("$i", id));
+    public void UpdateCategory(long id, CategoryReq r) => db.Execute("UPDATE fin_categories SET name=$n,active=$a WHERE id=$i", ("$n", r.Name), ("$a", r.Active == false ? 0 : 1), ("$i", id));
 
     public string? DeleteCategory(CategoryRow c) {
         if (c.Sys != null) return "Esta categoria é usada pelo sistema e não pode ser excluída.";
         // Categories in use cannot be deleted, so entries never point to a missing category.
         if (c.Uses > 0) return $"Esta categoria tem {c.Uses} lançamento(s). Desative-a em vez de excluir, ou mova os lançamentos para outra categoria.";
-        ark.Execute("DELETE FROM fin_categories WHERE id=$i", ("$i", c.Id));
+        db.Execute("DELETE FROM fin_categories WHERE id=$i", ("$i", c.Id));
         return null;
     }
 
@@ -306,30 +306,30 @@ public class Finance {
         "        a.initial_balance + COALESCE((SELECT SUM(CASE f.kind WHEN 'receber' THEN COALESCE(f.paid_amount,f.amount) ELSE -COALESCE(f.paid_amount,f.amount) END) FROM fin_entries f WHERE f.account_id=a.id AND f.status='pago'),0)\n" +
         "        + COALESCE((SELECT SUM(t.amount) FROM fin_transfers t WHERE t.to_id=a.id AND t.undone_at IS NULL),0) - COALESCE((SELECT SUM(t.amount) FROM fin_transfers t WHERE t.from_id=a.id AND t.undone_at IS NULL),0) FROM fin_accounts a";
 
-    public List<AccountRow> Accounts() => ark.Query(AccSel + " ORDER BY a.active DESC, a.id", AccMap);
+    public List<AccountRow> Accounts() => db.Query(AccSel + " ORDER BY a.active DESC, a.id", AccMap);
 
-    public AccountRow? Account(long id) => ark.Query(AccSel + " WHERE a.id=$i", AccMap, ("$i", id)).FirstOrDefault();
+    public AccountRow? Account(long id) => db.Query(AccSel + " WHERE a.id=$i", AccMap, ("$i", id)).FirstOrDefault();
 
     public string? ValidateAccount(AccountReq r, long? id, out AccountReq c) {
         // Invalid or missing colours fall back to the default, and unknown kinds become "caixa".
         var color = Regex.IsMatch(r.Color ?? "", "^#[0-9a-fA-F]{6}$") ? r.Color! : "#0a8f82";
         c = r with { Name = r.Name?.Trim(), Kind = r.Kind is "banco" or "carteira" ? r.Kind! : "caixa", InitialBalance = Math.Round(r.InitialBalance, 2), Color = color };
         if (string.IsNullOrWhiteSpace(c.Name)) return "Informe o nome da conta.";
-        var dupe = ark.Query("SELECT id FROM fin_accounts WHERE name=$n COLLATE NOCASE", x => x.GetInt64(0), ("$n", c.Name)).FirstOrDefault();
+        var dupe = db.Query("SELECT id FROM fin_accounts WHERE name=$n COLLATE NOCASE", x => x.GetInt64(0), ("$n", c.Name)).FirstOrDefault();
         if (dupe != 0 && dupe != id) return "Já existe uma conta com esse nome.";
         // Deactivating an account is refused if it would leave no active account, because payments
         // fall back to the first active one.
-        if (id is { } k && c.Active != true && ark.Query("SELECT COUNT(*) FROM fin_accounts WHERE active=1 AND id<>$i", r2 => r2.GetInt32(0), ("$i", k)).First() == 0)
+        if (id is { } k && c.Active != true && db.Query("SELECT COUNT(*) FROM fin_accounts WHERE active=1 AND id<>$i", r2 => r2.GetInt32(0), ("$i", k)).First() == 0)
             return "Precisa existir ao menos uma conta ativa.";
         return null;
     }
 
     public long CreateAccount(AccountReq r) {
-        ark.Execute("INSERT INTO fin_accounts(name,kind,initial_balance,color,active) VALUES($n,$k,$b,$c,1)", ("$n", r.Name), ("$k", r.Kind), ("$b", (double)r.InitialBalance), ("$c", r.Color));
-        return ark.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First();
+        db.Execute("INSERT INTO fin_accounts(name,kind,initial_balance,color,active) VALUES($n,$k,$b,$c,1)", ("$n", r.Name), ("$k", r.Kind), ("$b", (double)r.InitialBalance), ("$c", r.Color));
+        return db.Query("SELECT last_insert_rowid()", x => x.GetInt64(0)).First();
     }
 
-    public void UpdateAccount(long id, AccountReq r) => ark.Execute("UPDATE fin_accounts SET name=$n,kind=$k,initial_balance=$b,color=$c,active=$a WHERE id=$i",
+    public void UpdateAccount(long id, AccountReq r) => db.Execute("UPDATE fin_accounts SET name=$n,kind=$k,initial_balance=$b,color=$c,active=$a WHERE id=$i",
         ("$n", r.Name), ("$k", r.Kind), ("$b", (double)r.InitialBalance), ("$c", r.Color), ("$a", r.Active == false ? 0 : 1), ("$i", id));
 
     // Visão do período: saldo de hoje (todas as contas), dias com movimento previsto, e comparação com o período anterior.
@@ -344,11 +344,11 @@ public class Finance {
         decimal saldoHoje = contas.Sum(a => a.Balance);
 
         // Pagos desde o início do mês e abertos até o fim dele: o gráfico volta e avança a partir do *hoje*.
-        var pagos = ark.Query("SELECT kind,paid_at,COALESCE(paid_amount,amount) FROM fin_entries WHERE status='pago' AND paid_at>=$f",
+        var pagos = db.Query("SELECT kind,paid_at,COALESCE(paid_amount,amount) FROM fin_entries WHERE status='pago' AND paid_at>=$f",
             r => (kind: r.GetString(0), day: r.GetString(1), val: Convert.ToDecimal(r.GetDouble(2))), ("$f", F(first)));
         // Card entries are projected net of their estimated machine fee. Example: 100.00 with a
         // 2.50 estimate adds 97.50.
-        var abertos = ark.Query("SELECT kind,due_date,amount - COALESCE(fee_estimate,0) FROM fin_entries WHERE status='aberto' AND due_date<=$l",
+        var abertos = db.Query("SELECT kind,due_date,amount - COALESCE(fee_estimate,0) FROM fin_entries WHERE status='aberto' AND due_date<=$l",
             r => (kind: r.GetString(0), day: r.GetString(1), val: Convert.ToDecimal(r.GetDouble(2))), ("$l", F(last)));
 
         var dias = new List<object>();
@@ -386,17 +386,17 @@ public class Finance {
         return new {
             mes = first.ToString("yyyy-MM"), hoje = F(hoje),
             contas, saldoHoje, dias,
-            recebidoMes = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='receber' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
-            pagoMes = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='pagar' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
-            recebidoAnterior = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='receber' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", F(prev0)), ("$b", prevFim)).First()),
-            pagoAnterior = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='pagar' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", F(prev0)), ("$b", prevFim)).First()),
-            aReceber = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status<>'cancelado' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
-            aPagar = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='pagar' AND status<>'cancelado' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
-            pagarAberto = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='pagar' AND status='aberto' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
-            receberAberto = Convert.ToDecimal(ark.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status='aberto' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            recebidoMes = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='receber' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            pagoMes = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='pagar' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            recebidoAnterior = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='receber' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", F(prev0)), ("$b", prevFim)).First()),
+            pagoAnterior = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(COALESCE(paid_amount,amount)),0) FROM fin_entries WHERE kind='pagar' AND status='pago' AND paid_at BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", F(prev0)), ("$b", prevFim)).First()),
+            aReceber = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status<>'cancelado' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            aPagar = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='pagar' AND status<>'cancelado' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            pagarAberto = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='pagar' AND status='aberto' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
+            receberAberto = Convert.ToDecimal(db.Query("SELECT COALESCE(SUM(amount),0) FROM fin_entries WHERE kind='receber' AND status='aberto' AND due_date BETWEEN $a AND $b", r => r.GetDouble(0), ("$a", inicio), ("$b", fim)).First()),
             aVencerPagar = Summary("pagar"), aVencerReceber = Summary("receber"),
             // O que mais anda no mês, por categoria — o que mais pesa pra onde (e pra receber).
-            categorias = ark.Query("SELECT f.kind, COALESCE(c.name,'Sem categoria'), COALESCE(SUM(CASE WHEN f.status='pago' AND f.paid_at BETWEEN $a AND $b THEN COALESCE(f.paid_amount,f.amount) ELSE 0 END),0), COALESCE(SUM(CASE WHEN f.status<>'cancelado' AND f.due_date BETWEEN $a AND $b THEN f.amount ELSE 0 END),0) FROM fin_entries f LEFT JOIN fin_categories c ON c.id=f.category_id GROUP BY f.kind, c.id ORDER BY 3 DESC, 4 DESC",
+            categorias = db.Query("SELECT f.kind, COALESCE(c.name,'Sem categoria'), COALESCE(SUM(CASE WHEN f.status='pago' AND f.paid_at BETWEEN $a AND $b THEN COALESCE(f.paid_amount,f.amount) ELSE 0 END),0), COALESCE(SUM(CASE WHEN f.status<>'cancelado' AND f.due_date BETWEEN $a AND $b THEN f.amount ELSE 0 END),0) FROM fin_entries f LEFT JOIN fin_categories c ON c.id=f.category_id GROUP BY f.kind, c.id ORDER BY 3 DESC, 4 DESC",
                 r => new { kind = r.GetString(0), nome = r.GetString(1), real = Convert.ToDecimal(r.GetDouble(2)), prev = Convert.ToDecimal(r.GetDouble(3)) }, ("$a", inicio), ("$b", fim)).Where(x => x.real > 0 || x.prev > 0).ToList(),
         };
     }

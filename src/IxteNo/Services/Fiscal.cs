@@ -10,8 +10,8 @@ namespace IxteNo.Services;
 
 public class Fiscal
 {
-    private readonly Database ass;
-    public Fiscal(Database db) { this.ass = db; }
+    private readonly Database db;
+    public Fiscal(Database db) { this.db = db; }
 
     /// <summary>
     /// The order of Keys must match the vals array in Save position by position, because Save pairs
@@ -23,7 +23,7 @@ public class Fiscal
 
     // Todas as chaves são gravadas como "fiscal_<chave>".
 
-    private string G(string k) => ass.Get("fiscal_" + k) ?? "";
+    private string G(string k) => db.Get("fiscal_" + k) ?? "";
 
     /// <summary>
     /// Every field comes back as a non-null string, with "" meaning not set. Callers test for
@@ -89,8 +89,8 @@ public class Fiscal
             c.Phone, c.Email, c.DefCfop, c.DefCst, c.DefOrigin, c.DefTaxUnit };
         // A null value is stored as "", and G maps a missing key to "". After a save and reload, a
         // cleared field therefore comes back as "", not null.
-        for (var i = 0; i < Keys.Length; i++) ass.Set("fiscal_" + Keys[i], vals[i] ?? "");
-        ass.Log("sistema", "Dados fiscais da empresa alterados.");
+        for (var i = 0; i < Keys.Length; i++) db.Set("fiscal_" + Keys[i], vals[i] ?? "");
+        db.Log("sistema", "Dados fiscais da empresa alterados.");
     }
 
     /// <summary>Campos essenciais da empresa vazios — avisa antes de qualquer
@@ -122,7 +122,7 @@ public class Fiscal
         var hasCst = cfg.DefCst is { Length: > 0 };
         var hasOrig = cfg.DefOrigin is { Length: > 0 };
 
-        var prods = ass.Query("SELECT id,name,reference,ncm,cfop,cst,origin FROM products WHERE active=1 ORDER BY name COLLATE NOCASE",
+        var prods = db.Query("SELECT id,name,reference,ncm,cfop,cst,origin FROM products WHERE active=1 ORDER BY name COLLATE NOCASE",
             r => new FiscalPendingRow(r.GetInt64(0), r.GetString(1), r.IsDBNull(2) ? null : r.GetString(2),
                 r.IsDBNull(3) ? null : r.GetString(3), r.IsDBNull(4) ? null : r.GetString(4),
                 r.IsDBNull(5) ? null : r.GetString(5), r.IsDBNull(6) ? null : r.GetString(6), []));
@@ -161,7 +161,7 @@ public class Fiscal
     {
         if (CompanyMissing().Length > 0) return null;
         var month = DateTime.Now.ToString("yyyy-MM");
-        return ass.Query("SELECT COUNT(CASE WHEN status='autorizada' THEN 1 END),COALESCE(SUM(CASE WHEN status='autorizada' THEN total END),0),COUNT(CASE WHEN status='cancelada' THEN 1 END) FROM fiscal_docs WHERE kind='nfce' AND strftime('%Y-%m',issued_at)=$m",
+        return db.Query("SELECT COUNT(CASE WHEN status='autorizada' THEN 1 END),COALESCE(SUM(CASE WHEN status='autorizada' THEN total END),0),COUNT(CASE WHEN status='cancelada' THEN 1 END) FROM fiscal_docs WHERE kind='nfce' AND strftime('%Y-%m',issued_at)=$m",
             r => new { configured = true, month, authorized = r.GetInt32(0), total = Convert.ToDecimal(r.GetDouble(1)), cancelled = r.GetInt32(2) }, ("$m", month)).First();
     }
 
@@ -175,20 +175,20 @@ public class Fiscal
         // Each UPDATE touches only active products whose field is NULL or "". Values already
         // filled in are never overwritten. Running it twice fills nothing the second time.
         if (cfg.DefCfop is { Length: > 0 })
-            n += ass.Execute("UPDATE products SET cfop=$v WHERE active=1 AND (cfop IS NULL OR cfop='')",
+            n += db.Execute("UPDATE products SET cfop=$v WHERE active=1 AND (cfop IS NULL OR cfop='')",
                 ("$v", cfg.DefCfop));
         if (cfg.DefCst is { Length: > 0 })
-            n += ass.Execute("UPDATE products SET cst=$v WHERE active=1 AND (cst IS NULL OR cst='')",
+            n += db.Execute("UPDATE products SET cst=$v WHERE active=1 AND (cst IS NULL OR cst='')",
                 ("$v", cfg.DefCst));
         if (cfg.DefOrigin is { Length: > 0 })
-            n += ass.Execute("UPDATE products SET origin=$v WHERE active=1 AND (origin IS NULL OR origin='')",
+            n += db.Execute("UPDATE products SET origin=$v WHERE active=1 AND (origin IS NULL OR origin='')",
                 ("$v", cfg.DefOrigin));
         if (cfg.DefTaxUnit is { Length: > 0 })
-            n += ass.Execute("UPDATE products SET tax_unit=$v WHERE active=1 AND (tax_unit IS NULL OR tax_unit='')",
+            n += db.Execute("UPDATE products SET tax_unit=$v WHERE active=1 AND (tax_unit IS NULL OR tax_unit='')",
                 ("$v", cfg.DefTaxUnit));
         // n adds up the affected rows across all four columns. A product that had three fields
         // filled adds 3.
-        ass.Log("sistema", $"Padrões fiscais aplicados aos produtos sem dado ({n} campos preenchidos).");
+        db.Log("sistema", $"Padrões fiscais aplicados aos produtos sem dado ({n} campos preenchidos).");
         return n;
     }
 }

@@ -6,7 +6,7 @@ namespace IxteNo.Services;
 /// ficam no registro.</summary>
 public class Products
 {
-    private Database bcf;
+    private Database db;
     public static readonly string[] Units = { "UN", "PAR", "CX", "KG", "M", "L", "PC", "JG" };
 
     /// <summary>
@@ -19,7 +19,7 @@ public class Products
         "p.reference,(SELECT COALESCE(SUM(m.qty),0) FROM stock_movements m WHERE m.product_id=p.id),(SELECT k.name || '|' || k.factor FROM product_packages k WHERE k.product_id=p.id AND k.active=1 ORDER BY k.factor DESC LIMIT 1)";
     private const string From = "FROM products p LEFT JOIN product_groups g ON g.id=p.group_id";
 
-    public Products(Database db) => bcf = db;
+    public Products(Database db) => this.db = db;
 
     private static string? S(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
     private static decimal? D(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : Convert.ToDecimal(r.GetDouble(i));
@@ -34,34 +34,34 @@ public class Products
         Array.Empty<VariantRow>(), null, null);
 
     public List<(long Id, string Name)> Groups() =>
-        bcf.Query("SELECT id,name FROM product_groups ORDER BY name COLLATE NOCASE", r => (r.GetInt64(0), r.GetString(1)));
+        db.Query("SELECT id,name FROM product_groups ORDER BY name COLLATE NOCASE", r => (r.GetInt64(0), r.GetString(1)));
 
     public (long? Id, string? Error) AddGroup(string? name)
     {
         name = name?.Trim();
         if (string.IsNullOrEmpty(name)) return (null, "Informe o nome do grupo.");
-        var dup = bcf.Query("SELECT id FROM product_groups WHERE name=$n", r => r.GetInt64(0), ("$n", name)).FirstOrDefault();
+        var dup = db.Query("SELECT id FROM product_groups WHERE name=$n", r => r.GetInt64(0), ("$n", name)).FirstOrDefault();
         // An existing group with the same name (exact match after trim) is returned instead of
         // inserting another.
         if (dup != 0) return (dup, null);
-        bcf.Execute("INSERT INTO product_groups(name) VALUES($n)", ("$n", name));
-        return (bcf.Query("SELECT last_insert_rowid()", r => r.GetInt64(0)).First(), null);
+        db.Execute("INSERT INTO product_groups(name) VALUES($n)", ("$n", name));
+        return (db.Query("SELECT last_insert_rowid()", r => r.GetInt64(0)).First(), null);
     }
 
     /// <summary>Resolve um código de barras como o do leitor do PDV: devolve o produto, a
     /// variação (grade) ou a embalagem do varejista a que ele pertence.</summary>
-    public (long product, long variant, long count)? Lookup(string code)
+    public (long product, long variant, long package)? Lookup(string code)
     {
         code = code.Trim();
         if (code.Length == 0) return null;
         // Lookup order is product, then variant, then package; the first active match wins.
         // Variants and packages also need an active parent product.
-        var p = bcf.Query("SELECT id FROM products WHERE barcode=$c AND active=1", r => r.GetInt64(0), ("$c", code)).FirstOrDefault();
+        var p = db.Query("SELECT id FROM products WHERE barcode=$c AND active=1", r => r.GetInt64(0), ("$c", code)).FirstOrDefault();
         if (p != 0) return (p, 0, 0);
-        var v = bcf.Query("SELECT v.product_id, v.id FROM product_variants v JOIN products p ON p.id=v.product_id WHERE v.barcode=$c AND v.active=1 AND p.active=1",
+        var v = db.Query("SELECT v.product_id, v.id FROM product_variants v JOIN products p ON p.id=v.product_id WHERE v.barcode=$c AND v.active=1 AND p.active=1",
             r => (r.GetInt64(0), r.GetInt64(1)), ("$c", code)).FirstOrDefault();
         if (v.Item1 != 0) return (v.Item1, v.Item2, 0);
-        var k = bcf.Query("SELECT k.product_id, k.id FROM product_packages k JOIN products p ON p.id=k.product_id WHERE k.barcode=$c AND k.active=1 AND p.active=1",
+        var k = db.Query("SELECT k.product_id, k.id FROM product_packages k JOIN products p ON p.id=k.product_id WHERE k.barcode=$c AND k.active=1 AND p.active=1",
             r => (r.GetInt64(0), r.GetInt64(1)), ("$c", code)).FirstOrDefault();
         return k.Item1 != 0 ? (k.Item1, 0, k.Item2) : null;
     }
@@ -88,25 +88,25 @@ public class Products
 
         var whereSql = where.Count > 0 ? "WHERE " + string.Join(" AND ", where) : "";
         // Total counts all matches before LIMIT, so the caller can work out the page count.
-        var total = bcf.Query($"SELECT COUNT(*) FROM products p LEFT JOIN product_groups g ON g.id=p.group_id {whereSql}", r => r.GetInt32(0), args.ToArray()).First();
+        var total = db.Query($"SELECT COUNT(*) FROM products p LEFT JOIN product_groups g ON g.id=p.group_id {whereSql}", r => r.GetInt32(0), args.ToArray()).First();
         // Pages start at 1; page 0 or negative is read as the first page. Example: page 3, size 20
         // gives OFFSET 40.
         var qargs = args.Concat([("$lim", size), ("$off", (Math.Max(page, 1) - 1) * size)]).ToArray();
-        var items = bcf.Query($"SELECT {Cols} {From} {whereSql} ORDER BY p.name COLLATE NOCASE LIMIT $lim OFFSET $off", Map, qargs);
+        var items = db.Query($"SELECT {Cols} {From} {whereSql} ORDER BY p.name COLLATE NOCASE LIMIT $lim OFFSET $off", Map, qargs);
         return (items, total);
     }
 
     public ProductRow? Get(long id)
     {
         var cols = "p.id,p.code,p.name,p.group_id,g.name,p.unit,p.brand,p.barcode,p.cost_price,p.sale_price,p.min_stock,p.has_variants,p.notes,p.ncm,p.cest,p.origin,p.cfop,p.cst,p.tax_unit,p.active,(SELECT COUNT(*) FROM product_variants v WHERE v.product_id=p.id AND v.active=1),(SELECT MAX(COALESCE(v.sale_price,p.sale_price)) FROM product_variants v WHERE v.product_id=p.id AND v.active=1),p.reference,(SELECT COALESCE(SUM(m.qty),0) FROM stock_movements m WHERE m.product_id=p.id),(SELECT k.name || '|' || k.factor FROM product_packages k WHERE k.product_id=p.id AND k.active=1 ORDER BY k.factor DESC LIMIT 1)";
-        var p = bcf.Query($"SELECT {cols} FROM products p LEFT JOIN product_groups g ON g.id=p.group_id WHERE p.id=$i", Map, ("$i", id)).FirstOrDefault();
+        var p = db.Query($"SELECT {cols} FROM products p LEFT JOIN product_groups g ON g.id=p.group_id WHERE p.id=$i", Map, ("$i", id)).FirstOrDefault();
         if (p is null) return null;
-        var variants = bcf.Query("SELECT v.id,v.color,v.size,v.barcode,v.sale_price,v.active,(SELECT COALESCE(SUM(m.qty),0) FROM stock_movements m WHERE m.product_id=v.product_id AND m.variant_id=v.id) FROM product_variants v WHERE v.product_id=$i ORDER BY v.color COLLATE NOCASE, LENGTH(v.size), v.size",
+        var variants = db.Query("SELECT v.id,v.color,v.size,v.barcode,v.sale_price,v.active,(SELECT COALESCE(SUM(m.qty),0) FROM stock_movements m WHERE m.product_id=v.product_id AND m.variant_id=v.id) FROM product_variants v WHERE v.product_id=$i ORDER BY v.color COLLATE NOCASE, LENGTH(v.size), v.size",
             r => new VariantRow(r.GetInt64(0), r.GetString(1), r.GetString(2), S(r, 3), D(r, 4), r.GetInt32(5) == 1,
                 Convert.ToDecimal(r.GetDouble(6))), ("$i", id)).ToArray();
-        var last = bcf.Query("SELECT unit_cost, at, ref_id FROM stock_movements WHERE product_id=$i AND ref_type='compra' AND unit_cost IS NOT NULL ORDER BY id DESC LIMIT 1",
+        var last = db.Query("SELECT unit_cost, at, ref_id FROM stock_movements WHERE product_id=$i AND ref_type='compra' AND unit_cost IS NOT NULL ORDER BY id DESC LIMIT 1",
             r => new LastPurchase(Convert.ToDecimal(r.GetDouble(0)), r.GetString(1), r.GetInt64(2)), ("$i", id)).FirstOrDefault();
-        var pkgs = bcf.Query("SELECT id,name,factor,barcode,sale_price,active FROM product_packages WHERE product_id=$i ORDER BY id",
+        var pkgs = db.Query("SELECT id,name,factor,barcode,sale_price,active FROM product_packages WHERE product_id=$i ORDER BY id",
             r => new PackageRow(r.GetInt64(0), r.GetString(1), Convert.ToDecimal(r.GetDouble(2)), S(r, 3),
                 D(r, 4), r.GetInt32(5) == 1), ("$i", id)).ToArray();
         return p with { Variants = variants, LastPurchase = last, Packages = pkgs };
@@ -155,7 +155,7 @@ public class Products
         // through COALESCE.
         if (c.Code is { } code)
         {
-            var dup = bcf.Query("SELECT id FROM products WHERE code=$c COLLATE NOCASE", r => r.GetInt64(0), ("$c", code)).FirstOrDefault();
+            var dup = db.Query("SELECT id FROM products WHERE code=$c COLLATE NOCASE", r => r.GetInt64(0), ("$c", code)).FirstOrDefault();
             if (dup != 0 && dup != id) return $"O código \"{code}\" já está em uso.";
         }
 
@@ -214,7 +214,7 @@ public class Products
             // Checks the code against every product, variant and package, including inactive ones;
             // only a hit on the product being edited (id) is allowed, so a code moving between
             // this product's own variants or packages passes.
-            var outro = bcf.Query("SELECT p.id, p.name FROM products p WHERE p.barcode=$b UNION SELECT p.id, p.name || ' ' || v.color || ' ' || v.size FROM product_variants v JOIN products p ON p.id=v.product_id WHERE v.barcode=$b UNION SELECT p.id, p.name || ' ' || k.name FROM product_packages k JOIN products p ON p.id=k.product_id WHERE k.barcode=$b",
+            var outro = db.Query("SELECT p.id, p.name FROM products p WHERE p.barcode=$b UNION SELECT p.id, p.name || ' ' || v.color || ' ' || v.size FROM product_variants v JOIN products p ON p.id=v.product_id WHERE v.barcode=$b UNION SELECT p.id, p.name || ' ' || k.name FROM product_packages k JOIN products p ON p.id=k.product_id WHERE k.barcode=$b",
                 r => (r.GetInt64(0), r.GetString(1)), ("$b", bar)).FirstOrDefault();
             if (outro.Item2 is not null && outro.Item1 != id) return $"O código de barras {bar} já pertence a \"{outro.Item2.Trim()}\".";
         }
@@ -222,7 +222,7 @@ public class Products
     }
 
     private string NextCode() =>
-        bcf.Query("SELECT COALESCE(MAX(CAST(code AS INTEGER)),0)+1 FROM products WHERE code GLOB '[0-9]*' AND code NOT GLOB '*[^0-9]*'",
+        db.Query("SELECT COALESCE(MAX(CAST(code AS INTEGER)),0)+1 FROM products WHERE code GLOB '[0-9]*' AND code NOT GLOB '*[^0-9]*'",
             r => r.GetInt64(0)).First().ToString("D4");
 
     private static (string, object?)[] Params(ProductReq r) =>
@@ -236,9 +236,9 @@ public class Products
 
     public long Create(ProductReq r)
     {
-        bcf.Execute("INSERT INTO products(code,reference,name,group_id,unit,brand,barcode,cost_price,sale_price,min_stock,has_variants,notes,ncm,cest,origin,cfop,cst,tax_unit,active) VALUES($code,$ref,$name,$g,$unit,$brand,$bar,$cost,$price,$min,$hv,$notes,$ncm,$cest,$org,$cfop,$cst,$tu,$active)",
+        db.Execute("INSERT INTO products(code,reference,name,group_id,unit,brand,barcode,cost_price,sale_price,min_stock,has_variants,notes,ncm,cest,origin,cfop,cst,tax_unit,active) VALUES($code,$ref,$name,$g,$unit,$brand,$bar,$cost,$price,$min,$hv,$notes,$ncm,$cest,$org,$cfop,$cst,$tu,$active)",
             [.. Params(r), ("$code", r.Code ?? NextCode())]);
-        var id = bcf.Query("SELECT last_insert_rowid()", r => r.GetInt64(0)).First();
+        var id = db.Query("SELECT last_insert_rowid()", r => r.GetInt64(0)).First();
         SyncVariants(id, r.Variants ?? []);
         SyncPackages(id, r.Packages ?? []);
         return id;
@@ -246,7 +246,7 @@ public class Products
 
     public void Update(long id, ProductReq r)
     {
-        bcf.Execute("UPDATE products SET code=COALESCE($code,code),reference=$ref,name=$name,group_id=$g,unit=$unit,brand=$brand,barcode=$bar,cost_price=$cost,sale_price=$price,min_stock=$min,has_variants=$hv,notes=$notes,ncm=$ncm,cest=$cest,origin=$org,cfop=$cfop,cst=$cst,tax_unit=$tu,active=$active,updated_at=datetime('now','localtime') WHERE id=$id",
+        db.Execute("UPDATE products SET code=COALESCE($code,code),reference=$ref,name=$name,group_id=$g,unit=$unit,brand=$brand,barcode=$bar,cost_price=$cost,sale_price=$price,min_stock=$min,has_variants=$hv,notes=$notes,ncm=$ncm,cest=$cest,origin=$org,cfop=$cfop,cst=$cst,tax_unit=$tu,active=$active,updated_at=datetime('now','localtime') WHERE id=$id",
             [.. Params(r), ("$code", r.Code), ("$id", id)]);
         SyncVariants(id, r.Variants ?? []);
         SyncPackages(id, r.Packages ?? []);
@@ -256,12 +256,12 @@ public class Products
     /// o próprio código de barras. Casa por id (com fallback de nome); as retiradas são inativadas.</summary>
     private void SyncPackages(long pid, PackageReq[] list)
     {
-        var atuais = bcf.Query("SELECT id,name FROM product_packages WHERE product_id=$p", x => (x.GetInt64(0), x.GetString(1)), ("$p", pid));
+        var atuais = db.Query("SELECT id,name FROM product_packages WHERE product_id=$p", x => (x.GetInt64(0), x.GetString(1)), ("$p", pid));
         var keep = new HashSet<long>();
         // O código vai para a embalagem ANTES de outras do mesmo produto receberem o seu nos
         // UPDATEs seguintes: esvaziar primeiro evita uma colisão passageira da UNIQUE global
         // de código de barras.
-        bcf.Execute("UPDATE product_packages SET barcode=NULL WHERE product_id=$p", ("$p", pid));
+        db.Execute("UPDATE product_packages SET barcode=NULL WHERE product_id=$p", ("$p", pid));
         foreach (var k in list)
         {
             // Match by id first, then by name ignoring case, so a package resent without its id
@@ -270,27 +270,27 @@ public class Products
             if (m.Item1 == 0) m = atuais.FirstOrDefault(e => !list.Any(o => o.Id == e.Item1) && string.Equals(e.Item2, k.Name, StringComparison.OrdinalIgnoreCase));
             if (m.Item1 > 0)
             {
-                bcf.Execute("UPDATE product_packages SET name=$n,factor=$f,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",
+                db.Execute("UPDATE product_packages SET name=$n,factor=$f,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",
                     ("$n", k.Name), ("$f", (double)k.Factor), ("$b", k.Barcode), ("$sp", k.SalePrice), ("$a", k.Active ? 1 : 0), ("$i", m.Item1));
                 keep.Add(m.Item1);
             }
             else
-                bcf.Execute("INSERT INTO product_packages(product_id,name,factor,barcode,sale_price,active) VALUES($p,$n,$f,$b,$sp,$a)",
+                db.Execute("INSERT INTO product_packages(product_id,name,factor,barcode,sale_price,active) VALUES($p,$n,$f,$b,$sp,$a)",
                     ("$p", pid), ("$n", k.Name), ("$f", (double)k.Factor), ("$b", k.Barcode), ("$sp", k.SalePrice), ("$a", k.Active ? 1 : 0));
         }
         // Rows not sent in the list are deactivated rather than deleted; their barcode stays null
         // from the clearing step above.
         foreach (var m in atuais.Where(e => !keep.Contains(e.Item1)))
-            bcf.Execute("UPDATE product_packages SET active=0 WHERE id=$i", ("$i", m.Item1));
+            db.Execute("UPDATE product_packages SET active=0 WHERE id=$i", ("$i", m.Item1));
     }
 
     private void SyncVariants(long pid, VariantReq[] list)
     {
-        var atuais = bcf.Query("SELECT id,color,size FROM product_variants WHERE product_id=$p", r => (r.GetInt64(0), r.GetString(1), r.GetString(2)), ("$p", pid));
+        var atuais = db.Query("SELECT id,color,size FROM product_variants WHERE product_id=$p", r => (r.GetInt64(0), r.GetString(1), r.GetString(2)), ("$p", pid));
         var keep = new HashSet<long>();
         // Esvazia primeiro os códigos: reatribuir uma barra SEM TIRÁ-LA esbarraria na UNIQUE
         // global de código de barras quando a barra troca de variação.
-        bcf.Execute("UPDATE product_variants SET barcode=NULL WHERE product_id=$p", ("$p", pid));
+        db.Execute("UPDATE product_variants SET barcode=NULL WHERE product_id=$p", ("$p", pid));
         // Rows sent with an id go first, and a row without one never takes a row another names by
         // id: a variant renamed in the form and a new one with its old colour and size both stay.
         foreach (var v in list.OrderBy(x => x.Id is > 0 ? 0 : 1))
@@ -301,17 +301,17 @@ public class Products
             if (m.Item1 == 0) m = atuais.FirstOrDefault(e => !list.Any(o => o.Id == e.Item1) && string.Equals(e.Item2, v.Color, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Item3, v.Size, StringComparison.OrdinalIgnoreCase));
             if (m.Item1 > 0)
             {
-                bcf.Execute("UPDATE product_variants SET color=$c,size=$s,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",
+                db.Execute("UPDATE product_variants SET color=$c,size=$s,barcode=$b,sale_price=$sp,active=$a WHERE id=$i",
                     ("$c", v.Color), ("$s", v.Size), ("$b", v.Barcode), ("$sp", v.SalePrice), ("$a", v.Active ? 1 : 0), ("$i", m.Item1));
                 keep.Add(m.Item1);
             }
             else
-                bcf.Execute("INSERT INTO product_variants(product_id,color,size,barcode,sale_price,active) VALUES($p,$c,$s,$b,$sp,$a)",
+                db.Execute("INSERT INTO product_variants(product_id,color,size,barcode,sale_price,active) VALUES($p,$c,$s,$b,$sp,$a)",
                     ("$p", pid), ("$c", v.Color), ("$s", v.Size), ("$b", v.Barcode), ("$sp", v.SalePrice), ("$a", v.Active ? 1 : 0));
         }
         // variações removidas: inativadas (preserva o histórico de movimentações)
         foreach (var m in atuais.Where(e => !keep.Contains(e.Item1)))
-            bcf.Execute("UPDATE product_variants SET active=0 WHERE id=$i", ("$i", m.Item1));
+            db.Execute("UPDATE product_variants SET active=0 WHERE id=$i", ("$i", m.Item1));
     }
 
     /// <summary>Reserva um lote de etiquetas internas — prefixo 20 com o GERADOR
@@ -326,7 +326,7 @@ public class Products
         {
             // A missing or unparsable "ean_seq" restarts the sequence at 0; codes already in use
             // are still skipped by the lookup below.
-            long seq = long.TryParse(bcf.Get("ean_seq"), out var s) ? s : 0;
+            long seq = long.TryParse(db.Get("ean_seq"), out var s) ? s : 0;
             var lote = new List<string>();
             while (lote.Count < count)
             {
@@ -341,7 +341,7 @@ public class Products
                 // the label is 2000000000015.
                 for (int i = 0; i < 12; i++) sum += (baseCode[i] - '0') * (i % 2 == 0 ? 1 : 3);
                 var ean = baseCode + ((10 - sum % 10) % 10);
-                var ocupado = bcf.Query(
+                var ocupado = db.Query(
                     "SELECT 1 FROM products WHERE barcode=$b UNION SELECT 1 FROM product_variants WHERE barcode=$b UNION SELECT 1 FROM product_packages WHERE barcode=$b",
                     r => 1, ("$b", ean)).Count > 0;
                 if (!ocupado) lote.Add(ean);
@@ -349,11 +349,11 @@ public class Products
             // The counter is saved past every code tried, including ones skipped as occupied, so
             // the next batch never offers them again. The stored value is read and written inside
             // the lock, which only orders callers sharing this instance.
-            bcf.Set("ean_seq", seq.ToString());
+            db.Set("ean_seq", seq.ToString());
             return lote;
         }
     }
 
     public void SetActive(long id, bool active) =>
-        bcf.Execute("UPDATE products SET active=$a, updated_at=datetime('now','localtime') WHERE id=$i", ("$a", active ? 1 : 0), ("$i", id));
+        db.Execute("UPDATE products SET active=$a, updated_at=datetime('now','localtime') WHERE id=$i", ("$a", active ? 1 : 0), ("$i", id));
 }
