@@ -319,7 +319,7 @@ app.MapPost("/api/drafts/{id:long}/discard", (long id, Drafts dr, Database d) =>
 
 // ---------------- Fiado: conta-corrente e recebimentos
 
-app.MapGet("/api/fiado", (Fiado fd, string? q, bool? overdue) => (object)fd.Customers(q, overdue ?? false)).RequireAuthorization();
+app.MapGet("/api/fiado", (Fiado fd, string? q, bool? overdue) => fd.Customers(q, overdue ?? false)).RequireAuthorization();
 app.MapGet("/api/fiado/statement/{personId:long}", (long personId, Fiado fd) => fd.Statement(personId) is { } s ? Results.Ok(s) : Results.NotFound()).RequireAuthorization();
 app.MapPost("/api/fiado/receive", (FiadoReceiveReq r, Fiado fd, Database d, HttpContext h) =>
 {
@@ -339,12 +339,12 @@ app.MapDelete("/api/fiado/receipts/{id:long}", (long id, Fiado fd, Database d) =
 
 // ---------------- Comissões
 
-app.MapGet("/api/reports/commissions", (Reports rp, string? from, string? to) => (object)rp.Commissions(from, to)).RequireAuthorization();
+app.MapGet("/api/reports/commissions", (Reports rp, string? from, string? to) => rp.Commissions(from, to)).RequireAuthorization();
 app.MapGet("/api/commissions/sellers", (Database d) => d.Query("SELECT username,name FROM users WHERE active=1 ORDER BY name", r => new { username = r.GetString(0), name = r.GetString(1) })).RequireAuthorization();
 
 // ---------------- Inventário
 
-app.MapGet("/api/inventory", (Inventory iv) => (object)iv.List()).RequireAuthorization();
+app.MapGet("/api/inventory", (Inventory iv) => iv.List()).RequireAuthorization();
 app.MapGet("/api/inventory/{id:long}", (long id, Inventory iv) => iv.Get(id) is { } s ? Results.Ok(new { session = s, items = iv.Items(id) }) : Results.NotFound()).RequireAuthorization();
 app.MapGet("/api/inventory/{id:long}/pending", (long id, Inventory iv, string? q, int? limit) =>
 {
@@ -364,6 +364,6 @@ app.MapPost("/api/inventory", (InventoryReq r, Inventory iv, Database d, HttpCon
 
 // ---------------- Fiscal
 
-app.MapGet("/api/fiscal/summary", (Fiscal fi) => (object?)fi.Summary() ?? new { configured = false }).RequireAuthorization(); // resumo do mês, só quando configurada
+app.MapGet("/api/fiscal/summary", (Fiscal fi) => fi.Summary() ?? new { configured = false }).RequireAuthorization(); // resumo do mês, só quando configurada
 }
 }

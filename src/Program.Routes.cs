@@ -293,7 +293,7 @@ internal partial class Program {
 
         app.MapGet("/api/finance/accounts", (Finance fi, HttpContext h) =>
             // Saldos das contas são dados sensíveis: só leitores do Financeiro os veem.
-            IxteNo.Services.Users.Level(h.User, "financeiro") < 1
+            Users.Level(h.User, "financeiro") < 1
                 ? fi.Accounts().Select(a => a with { InitialBalance = 0m, Balance = 0m }).ToList()
                 : fi.Accounts());
         app.MapPost("/api/finance/accounts", (AccountReq r, Finance fi, PayMethods pm, Database d) => {

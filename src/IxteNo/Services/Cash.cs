@@ -35,9 +35,9 @@ public class Cash
 
     /// <summary>Transferências recentes (decrescente).</summary>
     public List<TransferRow> Transfers(int limit = 100) => db.Query(TrSel +
-        " ORDER BY t.date DESC, t.id DESC LIMIT $l", TrMap, ("$l", (object)limit));
+        " ORDER BY t.date DESC, t.id DESC LIMIT $l", TrMap, ("$l", limit));
 
-    public TransferRow Transfer(long id) => db.Query(TrSel + " WHERE t.id=$i", TrMap, ("$i", (object)id)).FirstOrDefault();
+    public TransferRow Transfer(long id) => db.Query(TrSel + " WHERE t.id=$i", TrMap, ("$i", id)).FirstOrDefault();
 
     /// <summary>Registra uma movimentação entre caixas/contas: sangria (caixa → caixa principal), suprimento (principal → caixa) ou depósito (caixa →
     /// banco). Não é venda nem despesa: só tira de um lugar e põe em outro. Vale na data e pode ser desfeita.</summary>
@@ -62,7 +62,7 @@ public class Cash
         foreach (long acc in new[] { r.FromId, r.ToId })
             if (fin.ClosedDay(acc, day)) return fin.ClosedMsg(acc, day);
         db.Execute("INSERT INTO fin_transfers(from_id,to_id,amount,date,note,created_by,kind) VALUES($f,$t,$a,$d,$n,$u,$k)",
-            ("$f", (object)r.FromId), ("$t", r.ToId), ("$a", (double)a), ("$d", day),
+            ("$f", r.FromId), ("$t", r.ToId), ("$a", (double)a), ("$d", day),
             ("$k", r.Kind is "sangria" or "suprimento" ? r.Kind : "transferencia"),
             ("$n", string.IsNullOrWhiteSpace(r.Note) ? null : r.Note.Trim()), ("$u", user));
         // Read right after the insert on the same database object; another insert in between would
@@ -78,7 +78,7 @@ public class Cash
         // that day closed, just as creating it would be.
         foreach (long acc in new[] { t.FromId, t.ToId })
             if (fin.ClosedDay(acc, t.Date)) return fin.ClosedMsg(acc, t.Date);
-        db.Execute("UPDATE fin_transfers SET undone_at=datetime('now','localtime') WHERE id=$i", ("$i", (object)t.Id));
+        db.Execute("UPDATE fin_transfers SET undone_at=datetime('now','localtime') WHERE id=$i", ("$i", t.Id));
         return null;
     }
 
@@ -158,18 +158,18 @@ public class Cash
     }
 
     public OpeningRow Opening(long id) => db.Query(OpSel + " WHERE o.id=$i AND o.undone_at IS NULL",
-        OpMap, ("$i", (object)id)).FirstOrDefault();
+        OpMap, ("$i", id)).FirstOrDefault();
 
     public string UndoOpening(OpeningRow o)
     {
         // Order matters: an opening can only be undone while the day is open, because removing its
         // adjustment would change an expected that a closing already froze.
         if (fin.ClosedDay(o.AccountId, o.Day)) return "Este dia já foi fechado: reabra o fechamento antes de desfazer a abertura.";
-        db.Execute("UPDATE cash_openings SET undone_at=datetime('now','localtime') WHERE id=$i", ("$i", (object)o.Id));
+        db.Execute("UPDATE cash_openings SET undone_at=datetime('now','localtime') WHERE id=$i", ("$i", o.Id));
         // Cancels the surplus or shortage entry tied to this opening, so OpeningAdjustment and the
         // account balance stop counting it; without this the undone opening would still move
         // money.
-        db.Execute("UPDATE fin_entries SET status='cancelado' WHERE ref_type='abertura' AND ref_id=$i", ("$i", (object)o.Id));
+        db.Execute("UPDATE fin_entries SET status='cancelado' WHERE ref_type='abertura' AND ref_id=$i", ("$i", o.Id));
         return null;
     }
 
@@ -239,7 +239,7 @@ public class Cash
         ClSel + $" WHERE 1=1 {(accountId > 0 ? "AND c.account_id=$a" : "")} {(day != null ? "AND c.day=$d" : "")} {(openOnly ? "AND c.reopened_at IS NULL" : "")} ORDER BY c.day DESC, c.id DESC LIMIT $l",
         ClMap, [("$l", (object)limit), .. (accountId > 0 ? new[] { ("$a", (object)accountId) } : Array.Empty<(string, object)>()), .. (day != null ? new[] { ("$d", (object)day) } : Array.Empty<(string, object)>())]);
 
-    public ClosingRow Closing(long id) => db.Query(ClSel + " WHERE c.id=$i", ClMap, ("$i", (object)id)).FirstOrDefault();
+    public ClosingRow Closing(long id) => db.Query(ClSel + " WHERE c.id=$i", ClMap, ("$i", id)).FirstOrDefault();
 
     /// <summary>Fecha um dia de uma conta com o contado. Quebra de caixa vira um pagamento ou um recebimento avulso no próprio dia.</summary>
     /// <param name="id">devolve a id criada.</param>

@@ -618,7 +618,7 @@ public class Database
     using var c = Open(); using var cmd = c.CreateCommand(); cmd.CommandText = sql;
     // A null argument is bound as DBNull.Value, which writes SQL NULL. Callers can pass null
     // directly for a nullable column.
-    foreach (var (n, v) in p) cmd.Parameters.AddWithValue(n, v as object ?? DBNull.Value);
+    foreach (var (n, v) in p) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
     return cmd.ExecuteNonQuery();
   }
 
@@ -630,7 +630,7 @@ public class Database
   public List<T> Query<T>(string sql, Func<SqliteDataReader, T> map, params (string, object?)[] p)
   {
     using var c = Open(); using var cmd = c.CreateCommand(); cmd.CommandText = sql;
-    foreach (var (n, v) in p) cmd.Parameters.AddWithValue(n, v as object ?? DBNull.Value);
+    foreach (var (n, v) in p) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
     // The results are gathered into a list before the connection closes, so callers never hold a
     // live reader.
     using var r = cmd.ExecuteReader(); var list = new List<T>();

@@ -79,7 +79,7 @@ public class Drafts
         ("$n", string.IsNullOrWhiteSpace(r.Notes) ? null : r.Notes.Trim()),
         ("$v", r.Kind == "orcamento" ? DateTime.Parse(r.ValidUntil!).ToString("yyyy-MM-dd") : null),
         ("$l", string.IsNullOrWhiteSpace(r.Label) ? null : r.Label.Trim()),
-        ("$i", JsonSerializer.Serialize((r.Items ?? Array.Empty<DraftItem>()).Where(i => i.Qty > 0), (JsonSerializerOptions?)null)),
+        ("$i", JsonSerializer.Serialize((r.Items ?? Array.Empty<DraftItem>()).Where(i => i.Qty > 0))),
         ("$u", user)
     ];
 

@@ -94,9 +94,9 @@ public class Exchanges(Database db, Returns returns, Sales sales,
 
         // Guarda o vínculo entre a devolução e a venda nova, nos dois sentidos.
         _db.Execute("UPDATE sale_returns SET exchange_sale_id=$s WHERE id=$r",
-            ("$s", (object)newSaleId), ("$r", (object)returnId));
+            ("$s", newSaleId), ("$r", returnId));
         _db.Execute("UPDATE sales SET exchange_return_id=$r WHERE id=$s",
-            ("$r", (object)returnId), ("$s", (object)newSaleId));
+            ("$r", returnId), ("$s", newSaleId));
 
         // 5) O dinheiro da diferença sai do caixa, por estorno ligado à devolução.
         if (refundMethod is not null)
@@ -108,7 +108,7 @@ public class Exchanges(Database db, Returns returns, Sales sales,
             _db.Execute(
                 "INSERT INTO fin_entries(kind,person_id,description,amount,due_date,status,paid_at,paid_amount,method,account_id,ref_type,ref_id,created_by,category_id)\n" +
                 "VALUES('pagar',$p,$d,$a,$t,'pago',$t,$a,$m,$ac,'devolucao',$i,$u,(SELECT id FROM fin_categories WHERE sys='devolucao'))",
-                ("$p", (object?)personId), ("$d", $"Diferença da troca (venda nº {saleId} → nº {newSaleId})"),
+                ("$p", personId), ("$d", $"Diferença da troca (venda nº {saleId} → nº {newSaleId})"),
                 ("$a", (double)refund), ("$t", today), ("$m", refundMethod.Kind),
                 ("$ac", refundMethod.AccountId), ("$i", returnId), ("$u", user));
         }

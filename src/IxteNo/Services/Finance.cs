@@ -12,7 +12,7 @@ public class Finance {
     /// <summary>
     /// Money columns are read as doubles and converted to decimal. Null stays null.
     /// </summary>
-    static decimal? D(SqliteDataReader r, int i) => r.IsDBNull(i) ? (decimal?)null : Convert.ToDecimal(r.GetDouble(i));
+    static decimal? D(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : Convert.ToDecimal(r.GetDouble(i));
 
     static FinRow Map(SqliteDataReader r) => new(r.GetInt64(0), r.GetString(1), r.IsDBNull(2) ? null : r.GetInt64(2), S(r, 3), r.GetString(4), Convert.ToDecimal(r.GetDouble(5)),
         r.GetString(6), r.GetString(7), S(r, 8), D(r, 9), S(r, 10), S(r, 11), S(r, 12), r.IsDBNull(13) ? null : r.GetInt64(13), r.GetInt32(14), r.GetInt32(15), r.IsDBNull(16) ? null : r.GetInt64(16),
@@ -170,7 +170,7 @@ public class Finance {
         for (int i = 0; i < parcels.Length; i++) {
             // inst_no is 1-based, and inst_total is the number of parcels actually inserted.
             db.Execute("INSERT INTO fin_entries(kind,person_id,description,amount,due_date,note,ref_type,ref_id,inst_no,inst_total,created_by,category_id) VALUES($k,$p,$d,$a,$due,$n,$rt,$ri,$no,$tot,$u,$cat)",
-                ("$k", kind), ("$p", personId is > 0 ? personId : (long?)null), ("$d", description), ("$a", (double)parcels[i].Amount), ("$due", parcels[i].Due), ("$n", note),
+                ("$k", kind), ("$p", personId is > 0 ? personId : null), ("$d", description), ("$a", (double)parcels[i].Amount), ("$due", parcels[i].Due), ("$n", note),
                 ("$rt", refType), ("$ri", refId), ("$no", i + 1), ("$tot", parcels.Length), ("$u", user), ("$cat", cat));
             // The new id is read right after each insert, before the next one replaces
             // last_insert_rowid.
@@ -183,8 +183,8 @@ public class Finance {
         if (cur.Status != "aberto") return "Só lançamentos em aberto podem ser editados. Estorne o pagamento primeiro.";
         // When no category is sent, the current one is kept through COALESCE.
         db.Execute("UPDATE fin_entries SET person_id=$p,description=$d,amount=$a,due_date=$due,note=$n,category_id=COALESCE($cat,category_id) WHERE id=$i",
-            ("$p", r.PersonId is > 0 ? r.PersonId : (long?)null), ("$d", r.Description), ("$a", (double)r.Amount), ("$due", DateTime.Parse(r.DueDate).ToString("yyyy-MM-dd")), ("$n", r.Note),
-            ("$cat", r.CategoryId is > 0 ? r.CategoryId : (long?)null), ("$i", cur.Id));
+            ("$p", r.PersonId is > 0 ? r.PersonId : null), ("$d", r.Description), ("$a", (double)r.Amount), ("$due", DateTime.Parse(r.DueDate).ToString("yyyy-MM-dd")), ("$n", r.Note),
+            ("$cat", r.CategoryId is > 0 ? r.CategoryId : null), ("$i", cur.Id));
         return null;
     }
 

@@ -144,7 +144,7 @@ public class Sales(Database db, Products products, Stock stock, Finance finance,
         // vendedor, se informado, tem que ser um utilizador ATIVO
         if (!string.IsNullOrWhiteSpace(r.Seller))
         {
-            var ok = _db.Query("SELECT 1 FROM users WHERE username=$u AND active=1", (Microsoft.Data.Sqlite.SqliteDataReader _) => 1, ("$u", r.Seller)).Count;
+            var ok = _db.Query("SELECT 1 FROM users WHERE username=$u AND active=1", _ => 1, ("$u", r.Seller)).Count;
             if (ok == 0) return "Vendedor inválido.";
         }
         if ((r.Items ?? []).Length == 0) return "Inclua ao menos um produto na venda.";

@@ -22,7 +22,7 @@ public class Stock
     /// <summary>Lança um movimento: kind 'entrada' |'saida'|'ajuste' (qty já com sinal).</summary>
     public void Add(long productId, long variantId, string kind, decimal qty, decimal? cost, string refType, long? refId, string? note, string? user) =>
         db.Execute("INSERT INTO stock_movements(product_id,variant_id,kind,qty,unit_cost,ref_type,ref_id,note,user_name) VALUES($p,$v,$k,$q,$c,$rt,$ri,$n,$u)",
-            ("$p", productId), ("$v", variantId), ("$k", kind), ("$q", (double)qty), ("$c", (object?)cost!), ("$rt", refType), ("$ri", (object?)refId!), ("$n", (object?)note!), ("$u", user));
+            ("$p", productId), ("$v", variantId), ("$k", kind), ("$q", (double)qty), ("$c", cost), ("$rt", refType), ("$ri", refId), ("$n", note), ("$u", user));
 
     /// <summary>
     /// Entrada/saída/ajuste manual (tela de Estoque). Com embalagem, a
@@ -99,14 +99,14 @@ public class Stock
         }
         var w = where.Count > 0 ? "WHERE " + string.Join(" AND ", where) : "";
         // The count uses the same filters without LIMIT, giving the total for the pager.
-        var total = (int)db.Query<int>("SELECT COUNT(*) FROM stock_movements m JOIN products pr ON pr.id=m.product_id " + w, r => r.GetInt32(0), [.. args]).First();
+        var total = db.Query<int>("SELECT COUNT(*) FROM stock_movements m JOIN products pr ON pr.id=m.product_id " + w, r => r.GetInt32(0), [.. args]).First();
         var sql = "SELECT m.id,m.product_id,pr.name,pr.reference,m.variant_id,COALESCE(TRIM(v.color || ' ' || v.size),''),m.kind,m.qty,m.unit_cost,m.ref_type,m.ref_id,m.note,m.user_name,m.at\n"
             + "            FROM stock_movements m JOIN products pr ON pr.id=m.product_id LEFT JOIN product_variants v ON v.id=m.variant_id "
             + w + " ORDER BY m.id DESC LIMIT $lim OFFSET $off";
         var rows = db.Query(sql, r => new MovementRow(
             r.GetInt64(0), r.GetInt64(1), r.GetString(2), N(r, 3), r.GetInt64(4), r.GetString(5), r.GetString(6),
             Convert.ToDecimal(r.GetDouble(7)), r.IsDBNull(8) ? null : Convert.ToDecimal(r.GetDouble(8)), N(r, 9), r.IsDBNull(10) ? null : r.GetInt64(10),
-            N(r, 11), N(r, 12), r.GetString(13)), [.. args, ("$lim", size), ("$off", (Math.Max(page, 1) - 1) * size)]).ToList();
+            N(r, 11), N(r, 12), r.GetString(13)), [.. args, ("$lim", size), ("$off", (Math.Max(page, 1) - 1) * size)]);
         return (rows, total);
     }
 

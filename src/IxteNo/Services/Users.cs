@@ -96,16 +96,14 @@ public class Users(Database db)
     /// <summary>Níveis por área: 0 nada, 1 consulta, 2 gravar. Admin = tudo em 2.</summary>
     public Dictionary<string, int> Perms(string role)
     {
-        // Identity helper. The stored value is the level number itself.
-        static int Fill(int q) => q;
         // Every area starts at 0. Profile keys outside Areas are ignored, and Areas missing from
         // the profile stay 0.
         var p = Areas.ToDictionary(a => a.Key, _ => 0);
         switch (role)
         {
-            case "admin": foreach (var a in Areas) p[a.Key] = Fill(2); break;
-            case "operador": foreach (var a in Areas) p[a.Key] = Fill(2); break;
-            case "consulta": foreach (var a in Areas) p[a.Key] = Fill(1); break;
+            case "admin": foreach (var a in Areas) p[a.Key] = 2; break;
+            case "operador": foreach (var a in Areas) p[a.Key] = 2; break;
+            case "consulta": foreach (var a in Areas) p[a.Key] = 1; break;
             default:
                 // A malformed id, such as "p:x", or a deleted profile leaves every area at 0.
                 if (IsProfile(role) && long.TryParse(role[2..], out var pid))
