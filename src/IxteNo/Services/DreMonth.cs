@@ -3,8 +3,6 @@ using Microsoft.Data.Sqlite;
 
 namespace IxteNo.Services
 {
-    // ─── DTOs ──────────────────────────────────────────────────────────────────────
-
     public record DreMonth(
         string Month,
         int SalesCount,

@@ -1,9 +1,6 @@
 using System.Text.Json.Serialization;
 
 namespace IxteNo.Services;
-// ===============================================================
-// Blok A — varyant/paket kayıtları + son alış bilgisi
-// ===============================================================
 
 public record VariantRow(
     long Id, string Color, string Size,

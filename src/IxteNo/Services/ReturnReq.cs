@@ -3,20 +3,20 @@ using Microsoft.Data.Sqlite;
 namespace IxteNo.Services;
 
 /// <summary>
-/// Zurückzugebende Position einer bestehenden Rechnung.</summary>
-/// <param name="SaleItemId">ID der SaleItem-Zeile.</param>
-/// <param name="Qty">Zurückgegebene Menge.</param>
+/// Item de uma venda existente a devolver.</summary>
+/// <param name="SaleItemId">Id da linha em sale_items.</param>
+/// <param name="Qty">Quantidade devolvida.</param>
 public record ReturnItemReq(long SaleItemId, decimal Qty);
 
 /// <summary>
-/// Rückgabe-Auftrag.</summary>
-/// <param name="Items">Zurückgegebene Positionen.</param>
-/// <param name="Reason">Rückgabegrund.</param>
-/// <param name="Mode">Erstattungsart.</param>
-/// <param name="MethodId">Zahlungsart-ID oder null.</param>
+/// Pedido de devolução.</summary>
+/// <param name="Items">Itens devolvidos.</param>
+/// <param name="Reason">Motivo da devolução.</param>
+/// <param name="Mode">Forma do reembolso.</param>
+/// <param name="MethodId">Id da forma de pagamento, ou null.</param>
 public record ReturnReq(ReturnItemReq[] Items, string Reason, string Mode, long? MethodId);
 
 /// <summary>
-/// Eine Retour-Positionszeile für die Anzeige.</summary>
+/// Uma linha da venda, como a tela de devolução mostra.</summary>
 public record ReturnLine(long SaleItemId, string Product, string Variant, string PackName,
     decimal Sold, decimal Returned, decimal Remaining, decimal UnitPrice, decimal UnitRefund);

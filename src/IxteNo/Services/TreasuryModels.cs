@@ -1,12 +1,12 @@
 namespace IxteNo.Services;
 
-/// <summary>Apertura / cuadre de caja de un día para una cuenta.</summary>
+/// <summary>Abertura / conferência do caixa de um dia para uma conta.</summary>
 public record OpeningRow(
     long Id, long AccountId, string Account, string Day,
     decimal Expected, decimal Counted, decimal Diff,
     bool Adjusted, string Note, string OpenedBy, string OpenedAt);
 
-/// <summary>Transferencia entre cuentas.</summary>
+/// <summary>Transferência entre contas.</summary>
 public record TransferRow(
     long Id, long FromId, string From, long ToId, string To,
     decimal Amount, string Date, string Note, string User, bool Undone,
