@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-
 internal record MoveReq(int Dir);
 internal record RestoreReq(string Name, string Where);
 

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 /// <summary>
 /// Reason is the only input; this record enforces no length or emptiness.
 /// </summary>

@@ -1,20 +1,5 @@
-using System.IO.Compression;
 using System.Data;
 using System.Globalization;
-using System.IO;
-using System.Net.Http;
-using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
-using System.Text.Json;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Data.Sqlite;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Velopack;
-using Velopack.Sources;
 using IxteNo.Services;
 
 internal partial class Program {

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using Microsoft.Data.Sqlite;
-
 namespace IxteNo.Services
 {
     public record DreMonth(

@@ -1,7 +1,3 @@
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
-using System.Text.Json;
-
 namespace IxteNo.Services;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace IxteNo.Services;
 
 public record ImportReq(string Token, Dictionary<string, int> Cols, bool UpdateExisting = false);

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace IxteNo.Services;
 
 /// <summary>Solicitação de inventário: nome e agrupamento opcionais.</summary>

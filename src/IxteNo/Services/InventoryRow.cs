@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace IxteNo.Services;
 
 /// <summary>A stock-take session. <c>Summary</c> is a short text of the lines counted so far.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace IxteNo.Services;
 
 // Access profile row. Perms maps each permission key to its flag value.

@@ -1,6 +1,3 @@
-using Microsoft.Data.Sqlite;
-using IxteNo.Services;
-
 namespace IxteNo.Services;
 
 /// <summary>
