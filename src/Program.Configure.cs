@@ -152,14 +152,14 @@ app.MapPost("/api/recover", (RecoverReq r, Users users, Database d) =>
         return Results.Json(new { error = $"Muitas tentativas. Tente de novo em {Math.Ceiling(wait.TotalMinutes)} minuto(s)." }, statusCode: 429);
     var bad = PassCheck(r.Password);
     if (bad is not null) return Results.BadRequest(new { error = bad });
-    var user2 = users.ByName(user);
-    if (user2 is null || user2.Role != Roles.Admin || !user2.Active || Passwords.Check(Passwords.NormalizeCode(r.Code ?? ""), d.Get("recovery_hash")) is false)
+    var account = users.ByName(user);
+    if (account is null || account.Role != Roles.Admin || !account.Active || Passwords.Check(Passwords.NormalizeCode(r.Code ?? ""), d.Get("recovery_hash")) is false)
     { Users.Failed("rec:" + user); return Results.Json(new { error = "Usuário ou código de recuperação incorretos." }, statusCode: 401); }
     Users.Succeeded("rec:" + user);
-    users.SetPassword(user2.Id, r.Password!, false);
+    users.SetPassword(account.Id, r.Password!, false);
     string code = Passwords.NewRecoveryCode();
     SetRecoveryCode(d, code);
-    d.Log("usuário", $"Senha de \"{user2.Username}\" redefinida pelo código de recuperação.");
+    d.Log("usuário", $"Senha de \"{account.Username}\" redefinida pelo código de recuperação.");
     return Results.Ok(new { recoveryCode = code });
 });
 

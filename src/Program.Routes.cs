@@ -122,7 +122,7 @@ internal partial class Program {
             if (r.Payments != null && r.Payments.Any(p => p.Method == "troca")) return Results.BadRequest(new { error = "Forma de pagamento inválida." });
             // Resolve may rewrite the request, and everything after works on the resolved copy, so
             // validation and creation see the same data.
-            var re = sa.Resolve(r, out var rex); if (re != null) return Results.BadRequest(new { error = re }); r = rex!;
+            var resolveErr = sa.Resolve(r, out var resolved); if (resolveErr != null) return Results.BadRequest(new { error = resolveErr }); r = resolved;
             var err = sa.Validate(r, out var sub, out var tot);
             if (err != null) return Results.BadRequest(new { error = err });
             long id = sa.Create(r, sub, tot, h.User.Identity?.Name);
