@@ -12,7 +12,7 @@ partial class Program
 {
     static void MapAdmin(WebApplication app)
     {
-        var admin = app.MapGroup("/api").RequireAuthorization("Admin");
+        var admin = app.MapGroup("/api").RequireAuthorization(Roles.Admin);
 
         // ---- Usuários (somente administrador) ----
         admin.MapGet("/users", (Users users) =>
@@ -78,7 +78,7 @@ partial class Program
             SetRecoveryCode(d, code);
             d.Log("usuário", "Novo código de recuperação gerado.");
             return Results.Ok(new { code });
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         // ---- Formas de pagamento (a lista é lida em GET /api/pay-methods) ----
         admin.MapPost("/pay-methods", (PayMethodReq r, PayMethods pm, Database d) =>
@@ -229,7 +229,7 @@ partial class Program
                 return Results.BadRequest(new { error = "Esta instalação já está cadastrada." });
             var (ok, msg) = await ol.RegisterAsync(r);
             return ok ? Results.Ok(lic.Check()) : Results.BadRequest(new { error = msg });
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         app.MapGet("/api/license/status", async (OnlineLicense ol, LicenseService lic) =>
         {
@@ -237,13 +237,13 @@ partial class Program
             // latest answer.
             await ol.CheckAsync();
             return lic.Check();
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         app.MapPost("/api/license/extension", async (OnlineLicense ol) =>
         {
             var (ok, msg) = await ol.RequestExtensionAsync();
             return ok ? Results.Ok(new { ok = true }) : Results.BadRequest(new { error = msg });
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         app.MapPost("/api/license/install", (LicenseReq r, LicenseService lic, Database d) =>
         {
@@ -257,7 +257,7 @@ partial class Program
             {
                 return Results.BadRequest(new { error = "Arquivo de licença inválido." });
             }
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         // ---- Atualizações ----
         // Verifica/baixa/aplica é por HTTP; o reinício em si é o /api/restart.
@@ -505,21 +505,21 @@ partial class Program
 
         app.MapGet("/api/settings", (Database d) =>
             new { port, lan, updateUrl = d.Get("update_url") ?? builder.Configuration["UpdateUrl"] })
-            .RequireAuthorization("Admin");
+            .RequireAuthorization(Roles.Admin);
 
         app.MapPost("/api/firewall", (Database d) =>
         {
             var ok = Startup.OpenFirewall(port);
             d.Log("rede", ok ? $"Porta {port} liberada no firewall." : "Liberação do firewall não confirmada.");
             return Results.Ok(new { ok });
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
 
         // ---- Diagnóstico (para o suporte) ----
         app.MapGet("/api/diagnostics", async (LicenseService lic) =>
         {
             var (items, text) = await Diagnostics.BuildAsync(port, lan, lic);
             return Results.Ok(new { items, text, lanIp = LanAddresses().FirstOrDefault()?.ToString() });
-        }).RequireAuthorization("Admin");
+        }).RequireAuthorization(Roles.Admin);
     }
 
     /// <summary>
